@@ -1,0 +1,94 @@
+using Norvinix.AuthManagment;
+using Norvinix.Dto;
+using Norvinix.Dto.Enum;
+using Norvinix.Dto.ExceptionClass;
+using Norvinix.Route.Service;
+using Norvinix.Service.Syncronization;
+using Norvinix.Util;
+using log4net;
+using Newtonsoft.Json;
+using System.Collections.Generic;
+using System.Net.Http.Headers;
+using System.Text;
+using static Norvinix.Route.RouteManager;
+
+namespace Norvinix.API
+{
+    internal partial class APIClient
+    {
+        /// <summary>
+        /// Depth-first walk: each permitted subfolder is appended and then fully expanded before
+        /// the next sibling, so every folder precedes its contents in folderContents.
+        /// </summary>
+        private void GetFolderContentsUsingEntityAPI(LinkedList<FileSystemItem> folderContents, FileSystemItem parent)
+        {
+            // Checked on entry and per item so a shutdown stops even deep recursion; the exception
+            // unwinds every level.
+            if (ProcessUtils.IsApplicationShutdownRequested())
+                throw new Exception("Application termiantion requested, aborting operation");
+
+            string accountId = parent.Account.UID;
+            string folderId = parent.RemoteId;
+
+            StringBuilder sb = new StringBuilder();
+            sb.Append(
+                $"accounts/{accountId}/entities/{folderId}/entities"
+            );
+            sb.Append('?');
+            // page 1, per page 500 because we want to speed up the process
+            sb.Append("page=1");
+            // Only page 1 is requested, so a folder with more than 500 children yields just its
+            // first 500.
+            sb.Append("&per-page=500");
+            sb.Append("&fields=uid,name,type,parentUid");
+            sb.Append("&expand=file,folder");
+
+            string jsonResponse = SendGET_string(sb.ToString());
+            dynamic jsonObject = JsonConvert.DeserializeObject(jsonResponse);
+            // An empty or null response adds nothing for this folder.
+            if (jsonObject == null) return;
+
+            // These sets are scoped to one folder's listing and passed to ToFolder/ToFile; they
+            // are not shared with recursive calls.
+            HashSet<string> parentsToSkip_folders = new HashSet<string>();
+            HashSet<string> parentsToSkip_files = new HashSet<string>();
+
+            foreach (dynamic item in jsonObject)
+            {
+                if (ProcessUtils.IsApplicationShutdownRequested())
+                    throw new Exception("Application termiantion requested, aborting operation");
+
+                if (item.type == "folder")
+                {
+                    dynamic folder = item.folder;
+
+                    if (CheckPermission_CanDownload(folder, "folder", folder.uid as string ?? "no uid"))
+                    {
+                        FileSystemItem folderContent =
+                            ToFolder(folder, parent, parentsToSkip_folders);
+                        folderContents.AddLast(folderContent);
+
+                        // Recurses only into folders that passed the permission check, so a denied
+                        // folder's whole subtree is skipped.
+                        GetFolderContentsUsingEntityAPI(folderContents, folderContent);
+                    }
+                }
+                else
+                {
+                    // Types other than folder and file are ignored.
+                    if (item.type == "file")
+                    {
+                        dynamic file = item.file;
+
+                        if (CheckPermission_CanDownload(file, "file", file.uid as string ?? "no uid"))
+                        {
+                            FileSystemItem fileContent =
+                                ToFile(file, parent, parentsToSkip_files);
+                            folderContents.AddLast(fileContent);
+                        }
+                    }
+                }
+            }
+        }
+    }
+}

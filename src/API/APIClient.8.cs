@@ -1,0 +1,48 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics.CodeAnalysis;
+using Norvinix.App;
+using Norvinix.Config;
+using Newtonsoft.Json;
+using log4net;
+using Norvinix.Db;
+using System.Security.Cryptography;
+using Norvinix.Dto;
+using Norvinix.FileSystem;
+using Norvinix.Util;
+using File = Norvinix.Dto.File;
+
+namespace Norvinix.API;
+
+partial class APIClient {
+    private void GetAccountContentsUsingFolderAPI(string accountUid, FileSystemItem accountRootFolder,
+		 AuditLogResult auditLogResult) {
+    	dynamic caccountContents = JsonConvert.DeserializeObject(SendGET_string("accounts/" + accountUid + "/folders"));
+    	// A null parse result means no folders, and auditLogResult is left untouched.
+    	if (caccountContents == null) {
+    		return;
+    	}
+    	HashSet<string> uids = new HashSet<string>();
+    	foreach (var folderOrSection in caccountContents) {
+    		// Checked before each entry, so the throw leaves any folders already added in
+    		// FullSyncResult.
+    		if (ProcessUtils.IsApplicationShutdownRequested()) {
+    			throw new Exception("Application termiantion requested, aborting operation");
+    		}
+    		string contentName = (string) folderOrSection.name ?? "UNNAMED";
+    		string contentUid = (string) folderOrSection.uid;
+    		if (contentUid == null) {
+    			logger.Error("Skipping processing of section " + contentName
+    					+ " as it has no UID specified");
+    			continue;
+    		}
+            if (CheckPermission_CanDownload(folderOrSection, "section", contentUid)) {
+                FileSystemItem folderFSO = ToFolder(folderOrSection, accountRootFolder, uids);
+                // The folder is appended before GetFolderContents receives the same list, so
+                // anything it appends comes after its folder.
+                auditLogResult.FullSyncResult.AddLast(folderFSO);
+                GetFolderContents(auditLogResult.FullSyncResult, folderFSO);
+            }
+    	}
+    }
+}

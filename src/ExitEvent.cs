@@ -1,0 +1,5 @@
+using Norvinix.Dto;
+
+namespace Norvinix
+{
+}

@@ -1,0 +1,207 @@
+using System;
+using System.IO;
+
+using log4net;
+
+using Norvinix.Dto;
+
+
+namespace Norvinix
+{
+    /// <summary>
+    /// Copies local changes into a mirror folder under m_sRootPath, using the same relative paths
+    /// as the source.
+    /// </summary>
+    class FSMirrorExecutor : IFileSystemEventHandler
+    {
+        private static readonly ILog logger = LogManager.GetLogger(typeof(FSMirrorExecutor));
+
+        private string m_sRootPath = null;
+        private bool m_bApplyFSMonitorFilter = false;
+
+        public FSMirrorExecutor(string targetRootPath, bool applyFSMonitorFilter = false)
+        {
+            m_sRootPath = targetRootPath;
+            m_bApplyFSMonitorFilter = applyFSMonitorFilter;
+        }
+
+        public bool IsUserNotificationRequired( FileOrFolderEventBase evt )
+        {
+            return true;
+        }
+
+        /// <summary>
+        /// Exit is taken as success; any other event type is reported as an error.
+        /// </summary>
+        public EventHandlingResult OnFileSystemEvent(FileOrFolderEventBase evt)
+        {
+            if ( evt.EventType == EEventType.Created )
+            {                
+                return ExecuteCreateEvent( (CreatedEvent)evt, null );
+            }
+            else if ( evt.EventType == EEventType.Changed )
+            {                
+                return ExecuteChangedEvent((ChangedEvent)evt, null);
+            }
+            else if ( evt.EventType == EEventType.Renamed )
+            {               
+                return ExecuteRenamedEvent((RenamedEvent)evt);
+            }
+            else if( evt.EventType == EEventType.Moved )
+            {                
+                return ExecuteMovedEvent((MovedEvent)evt);
+            }
+            else if( evt.EventType == EEventType.Deleted )
+            {                
+                return ExecuteDeletedEvent((DeletedEvent)evt);
+            }
+            else if( evt.EventType == EEventType.Exit )
+            {                
+                return EventHandlingResult.SUCCESS;
+            }
+
+            // The null check only matters here, since evt was already dereferenced above.
+            string sEventType = evt== null ? "null" : evt.GetType().Name;
+            return new EventHandlingResult(EventHandlingResultEnum.Error, "Unknown FS event type reported "+ sEventType);
+        }
+
+        public void OnErrorEvent(ErrorEvent evt)
+        {            
+        }
+
+        public EventHandlingResult ExecuteCreateEvent( CreatedEvent createEvent, Stream fileContent )
+        {
+            try
+            {
+                string sFullPath = Path.Combine(m_sRootPath, createEvent.Path);
+
+                if ( createEvent.IsFolder )
+                {                    
+                        var di = new DirectoryInfo(sFullPath);
+                        di.Create();                    
+                }
+                else
+                {                    
+                    if (fileContent != null)
+                    {
+                        // FileMode.Create truncates an existing target, so a repeated create
+                        // overwrites the mirror copy.
+                        var fStrm = new FileStream(sFullPath, System.IO.FileMode.Create, FileAccess.Write, FileShare.Read);
+                        fileContent.CopyTo(fStrm);
+                        // This method closes the caller's stream once it has been copied.
+                        fileContent.Close();
+                        fStrm.Close();
+                    }
+                }
+            }
+            catch (Exception ex)
+            {                
+                logger.Error("Failed to handle create operation: ", ex);
+                return new EventHandlingResult(EventHandlingResultEnum.Error, ex);
+            }
+
+            return EventHandlingResult.SUCCESS;
+        }
+
+        public EventHandlingResult ExecuteChangedEvent(ChangedEvent changedEvent, Stream fileContent)
+        {
+            try
+            {
+                string sFullPath = Path.Combine(m_sRootPath, changedEvent.Path);
+
+                if ( changedEvent.IsFolder )
+                {                    
+                        logger.Error("Unexpected folder change event!");                    
+                }
+                else
+                {                      
+                    if (fileContent != null)
+                    {
+                        // FileMode.Open does not truncate: new content shorter than the old file
+                        // leaves the old tail bytes in place.
+                        var fStrm = new FileStream(sFullPath, System.IO.FileMode.Open, FileAccess.Write, FileShare.Read);
+                        fileContent.CopyTo(fStrm);
+                        fileContent.Close();
+                        fStrm.Close();
+                    }
+                }
+            }
+            catch( Exception ex )
+            {                
+                logger.Error("Failed to handle changed operation: ", ex);
+                return new EventHandlingResult(EventHandlingResultEnum.Error, ex);
+            }
+
+            return EventHandlingResult.SUCCESS;
+        }
+
+        public EventHandlingResult ExecuteMovedEvent(MovedEvent movedEvent)
+        {
+            return this.ExecuteMovedOrRenamedEvent(movedEvent.IsFolder, movedEvent.OldPath, movedEvent.Path);
+        }
+
+        public EventHandlingResult ExecuteRenamedEvent(RenamedEvent renamedEvent)
+        {
+            return this.ExecuteMovedOrRenamedEvent(renamedEvent.IsFolder, renamedEvent.OldPath, renamedEvent.Path);
+        }
+
+        /// <summary>
+        /// Paths are relative to the mirror root; a move or rename fails if the target already
+        /// exists.
+        /// </summary>
+        public EventHandlingResult ExecuteMovedOrRenamedEvent(bool bIsFolder, string oldName, string newName)
+        {
+            try
+            {
+                string sOldPath = Path.Combine(m_sRootPath, oldName);
+                string sNewPath = Path.Combine(m_sRootPath, newName);
+
+                if (bIsFolder)
+                {                   
+                    Directory.Move(sOldPath, sNewPath);
+                }
+                else
+                {                    
+                    File.Move(sOldPath, sNewPath);                                     
+                }
+            }
+            catch (Exception ex)
+            {                
+                logger.Error("Failed to handle changed operation: ", ex);
+                return new EventHandlingResult(EventHandlingResultEnum.Error, ex);
+            }
+
+            return EventHandlingResult.SUCCESS;
+        }
+
+        public EventHandlingResult ExecuteDeletedEvent(DeletedEvent deletedEvent)
+        {
+            try
+            {
+                string sFullPath = Path.Combine(m_sRootPath, deletedEvent.Path);
+                if ( deletedEvent.IsFolder )
+                {
+                    // Deletes recursively, so the folder's contents go with it.
+                    Directory.Delete(sFullPath, true);                                        
+                }
+                else
+                {
+                    // File.Delete does not throw when the file is already gone.
+                    File.Delete(sFullPath);
+                }
+            }
+            catch (Exception ex)
+            {                
+                logger.Error("Error executing delete command for: "+ deletedEvent.Path, ex);
+                return new EventHandlingResult(EventHandlingResultEnum.Error, ex);
+            }
+
+            return EventHandlingResult.SUCCESS;
+        }
+
+        public void Shutdown()
+        {
+            // nothing to do
+        }
+    }
+}
