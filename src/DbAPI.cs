@@ -5,7 +5,6 @@ using System.Data.SQLite;
 using System.Collections.Generic;
 using Norvinix.Dto;
 using Norvinix.Util;
-using Norvinix.Views;
 
 namespace Norvinix
 {
@@ -1487,7 +1486,7 @@ namespace Norvinix
                     // Timestamps are stored in DateTime.ToBinary form, not Unix time.
                     var timestamp = DateTime.FromBinary((long)eventReader["timestamp"]);
                     // Any event type other than RENAMED is rebuilt as a move.
-                    if (eventType == (int)FSEventBase.Type.RENAMED)
+                    if (eventType == (int)EEventType.Renamed)
                     {
                         fsEvent = new RenamedEvent(oldPath, oldParentPath, timestamp);
                     }

@@ -12,7 +12,7 @@ namespace Norvinix
     /// Copies local changes into a mirror folder under m_sRootPath, using the same relative paths
     /// as the source.
     /// </summary>
-    class FSMirrorExecutor : IFileSystemEventHandler
+    class FSMirrorExecutor : IFileSystemEventHandlerEx
     {
         private static readonly ILog logger = LogManager.GetLogger(typeof(FSMirrorExecutor));
 

@@ -9,31 +9,6 @@ using Norvinix.Util;
 
 namespace Norvinix
 {
-    public interface IStatusEventHandler
-    {       
-        void ShowTrayNotification(string msg, System.Windows.Forms.ToolTipIcon tipIcon);
-        void ShowTrayNotification(string title, string msg, System.Windows.Forms.ToolTipIcon tipIcon);
-
-        void AddRecentAction(bool isFolder, string action, string item, string path, string error);
-
-        void UpdatePendingCount();
-
-        EConflictResolutionOption ShowConflictDialog(string msg, EConflictResolutionOption[] optionsInOrderPreferred);
-    }
-
-    public interface IFileSystemEventHandler
-    {
-        FileSystemItem GetExistingItem(string relativePath, bool isFolder);
-
-        EventHandlingResult OnFileSystemEvent(FileOrFolderEventBase fseEvent);
-
-        void OnErrorEvent(ErrorEvent ee);
-
-        void Shutdown();
-
-        bool IsUserNotificationRequired(FileOrFolderEventBase fileEvent);
-    }
-
     /// <summary>
     /// FIFO Producer-Consumer queue. Using ManualResetEvent as the syncronization trigger instead of calling Pulse with the
     /// primary location to synchronize this is solely to prevent race conditions where the thread is about to enter waiting state

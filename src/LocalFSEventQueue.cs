@@ -54,4 +54,35 @@ namespace Norvinix
         public static EConflictResolutionOption SkipEvent = new EConflictResolutionOption("Ignore this change for now and do nothing");
         public static EConflictResolutionOption ExecuteBothEvents = new EConflictResolutionOption("Apply both changes");
     }
+
+    class LocalFSEventQueue : FSEventQueue
+    {
+        private static readonly ILog logger = LogManager.GetLogger(typeof(LocalFSEventQueue));
+
+        protected override ILog Logger
+        {
+            get { return logger; }
+        }
+
+        /// <summary>
+        /// Private so the only instance is the static one below.
+        /// </summary>
+        private LocalFSEventQueue()
+        {
+        }
+
+        private static LocalFSEventQueue sInst = new LocalFSEventQueue();
+        public static LocalFSEventQueue Instance
+        {
+            get { return sInst; }
+        }
+
+        /// <summary>
+        /// The local queue is paired with the remote queue.
+        /// </summary>
+        protected override FSEventQueue OppositeQueue
+        {
+            get { return RemoteFSEventQueue.Instance; }
+        }
+    }
 }

@@ -60,7 +60,7 @@ namespace Norvinix
                 return new EventHandlingResult(EventHandlingResultEnum.ConsistencyError, msg);
             }
 
-            ulong norvinixParentUID = dbNewParentFolder.Account.UID;
+            string norvinixParentUID = dbNewParentFolder.Account.UID;
             string norvinixParentId = dbNewParentFolder.RemoteId;
 
             FileSystemItem oldParentFolder = null; 

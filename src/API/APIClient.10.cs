@@ -1,16 +1,10 @@
-using Norvinix.AuthManagment;
 using Norvinix.Dto;
-using Norvinix.Dto.Enum;
-using Norvinix.Dto.ExceptionClass;
-using Norvinix.Route.Service;
-using Norvinix.Service.Syncronization;
 using Norvinix.Util;
 using log4net;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.Net.Http.Headers;
 using System.Text;
-using static Norvinix.Route.RouteManager;
 
 namespace Norvinix.API
 {

@@ -6,9 +6,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Web;
-using Norvinix.Config;
 using Norvinix.Dto;
-using Norvinix.Dto.NorvinixAPI;
 using Norvinix.Util;
 using Newtonsoft.Json;
 

@@ -2,7 +2,6 @@ using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
-using System.Net.Http.Json;
 using System.Net.Http.Headers;
 using Norvinix.Dto;
 using System.Text.Json;

@@ -4,11 +4,7 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Net.Http;
 using Newtonsoft.Json;
-using static Norvinix.API.APIRequest;
-using Microsoft.CSharp.RuntimeBinder;
-using Norvinix.Library.Plist;
 using System.Windows.Forms;
-using Norvinix.Library;
 
 namespace Norvinix.API {
     internal partial class APIClient {

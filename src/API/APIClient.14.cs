@@ -4,11 +4,8 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using log4net;
 using System.Dynamic;
-using System.Net.Http.Json;
-using Norvinix.API.Upload;
 using Newtonsoft.Json.Linq;
 using IdentityModel.OidcClient;
-using Norvinix.API.Download;
 
 namespace Norvinix.API
 {

@@ -1,6 +1,4 @@
 using Norvinix.Dto;
-using Norvinix.ExtendedFilesClient;
-using Norvinix.Logging;
 using Norvinix.Util;
 using log4net;
 using Newtonsoft.Json;
@@ -10,11 +8,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Security.Cryptography;
-using Norvinix.Database;
 using System.Data.SQLite;
 using System.Data;
-using Norvinix.Client;
-using Norvinix.ExtendedFilesLogging;
 
 namespace Norvinix.API
 {
@@ -28,7 +23,7 @@ namespace Norvinix.API
                 throw new Exception("Application termiantion requested, aborting operation");
             }
 
-            AuditLogResult response = new(accountUid, lastEventInfo?.LastProcessedEventUID, lastEventInfo?.LastProcessedEventTS, fullSyncRequired: false);
+            AuditLogResult response = new(accountUid, lastEventInfo?.LastProcessedEventUID, lastEventInfo?.LastProcessedEventTS, bFullSyncRequired: false);
             string auditApiURI = "accounts/" + accountUid + "/audit/syncLog";
             // With a stored timestamp, the POST asks for events starting after it; otherwise GET
             // fetches the whole recent log.

@@ -4,7 +4,6 @@ using log4net;
 using Newtonsoft.Json;
 using System.Security.Cryptography;
 using static System.Runtime.CompilerServices.RuntimeHelpers;
-using LogLevel = Norvinix.Util.LogLevel;
 
 namespace Norvinix.API
 {

@@ -1,4 +1,3 @@
-using Norvinix.Com;
 using Norvinix.Dto;
 using Norvinix.Properties;
 using Norvinix.Util;
@@ -7,7 +6,6 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Norvinix.API.Offline;
 using System.Linq;
 
 namespace Norvinix.API

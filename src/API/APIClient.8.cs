@@ -1,16 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
-using Norvinix.App;
-using Norvinix.Config;
 using Newtonsoft.Json;
 using log4net;
-using Norvinix.Db;
 using System.Security.Cryptography;
 using Norvinix.Dto;
-using Norvinix.FileSystem;
 using Norvinix.Util;
-using File = Norvinix.Dto.File;
 
 namespace Norvinix.API;
 

@@ -12,7 +12,7 @@ namespace Norvinix.Dto
         public string accountUid { get; set; } = "";
         public string type { get; set; } = "";
         public string entityUid { get; set; } = "";
-        public object data { get; set; }
+        public dynamic data { get; set; }
         public long id { get; set; }
         public long time { get; set; }
         public string requestKey { get; set; }

@@ -191,7 +191,6 @@ namespace Norvinix.UI
             FolderBrowserDialog fd = new FolderBrowserDialog();
             fd.ShowNewFolderButton = true;
             fd.Description = "Please select location to store files";
-            fd.UseDescriptionForTitle = true;
 
             string currentPath = m_tbFileStoragePath.Text;
             if (currentPath.Length == 0)
@@ -205,7 +204,7 @@ namespace Norvinix.UI
             {
                 currentPath = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
             }
-            fd.InitialDirectory = currentPath;
+            fd.SelectedPath = currentPath;
 
             DialogResult dres = DialogResult.None;
             // The browser reopens until an empty folder is accepted or the user cancels it.
@@ -236,7 +235,7 @@ namespace Norvinix.UI
                         MessageBox.Show("Directory already contains some files\r\nPlease select another location", "Directory not empty");
                         // Reopen the browser inside the rejected folder so a subfolder can be made
                         // there.
-                        fd.InitialDirectory = selectedPath;
+                        fd.SelectedPath = selectedPath;
                     }
                     else
                     {
@@ -310,7 +309,7 @@ namespace Norvinix.UI
                 return;
             }
 
-            bool bPathHasChanged = m_sConfiguredPath == Norvinix.Util.LocalConfiguration.Settings.LocalStoragePath;
+            bool bPathHasChanged = m_sConfiguredPath != Norvinix.Util.LocalConfiguration.Settings.LocalStoragePath;
 
             int appliedSettingsMask = 0;
 
@@ -667,7 +666,6 @@ namespace Norvinix.UI
             Icon = (Icon)resources.GetObject("$this.Icon");
             Margin = new Padding(4, 3, 4, 3);
             MaximizeBox = false;
-            MdiChildrenMinimizedAnchorBottom = false;
             MinimizeBox = false;
             Name = "Settings";
             StartPosition = FormStartPosition.CenterScreen;
