@@ -84,6 +84,9 @@ namespace Norvinix
                 {                    
                     if (fileContent != null)
                     {
+                        // The mirror holds only what local events made, so the parent folder of a
+                        // file created in a downloaded folder is made here first.
+                        Directory.CreateDirectory(Path.GetDirectoryName(sFullPath));
                         // FileMode.Create truncates an existing target, so a repeated create
                         // overwrites the mirror copy.
                         var fStrm = new FileStream(sFullPath, System.IO.FileMode.Create, FileAccess.Write, FileShare.Read);

@@ -127,6 +127,11 @@ namespace Norvinix
                 if (eventResult != EventHandlingResult.SUCCESS)
                     return eventResult;
 
+                // the emulated upload gives the new item its remote id and name, which later
+                // events on it require
+                evt.RelatedItem.RemoteId = Guid.NewGuid().ToString("N");
+                evt.RelatedItem.RemoteName = evt.ItemName;
+
                 // update the mock database
                 long id = DbAPI.Instance.AddFileOrFolder(createEvt, evt.RelatedItem);
                 // Only files get a hash row, and only when the insert returned a nonzero id.

@@ -63,7 +63,12 @@ namespace Norvinix.Util
         {
             try
             {
-                var process = Process.Start(new ProcessStartInfo(fileOrUrl, arguments) { UseShellExecute = true });
+                // Mono finds no shell handler by itself, so on Unix the desktop's xdg-open is asked
+                // directly.
+                var startInfo = Environment.OSVersion.Platform == PlatformID.Unix
+                    ? new ProcessStartInfo("xdg-open", "\"" + fileOrUrl + "\" " + arguments) { UseShellExecute = false }
+                    : new ProcessStartInfo(fileOrUrl, arguments) { UseShellExecute = true };
+                var process = Process.Start(startInfo);
                 if (bWaitForExit && process != null)
                 {
                     process.WaitForExit();

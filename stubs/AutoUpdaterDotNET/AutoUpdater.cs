@@ -62,7 +62,7 @@ namespace AutoUpdaterDotNET
                     string target = Path.Combine(Path.GetTempPath(), Path.GetFileName(fileUri.LocalPath));
                     File.WriteAllBytes(target, client.GetByteArrayAsync(fileUri).Result);
                     DownloadedFilePath = target;
-                    Process.Start(new ProcessStartInfo(target) { UseShellExecute = true });
+                    Norvinix.Util.ProcessUtils.ShellExecute(target, "", false);
                 }
             }
             catch (Exception e)
