@@ -488,6 +488,14 @@ namespace Norvinix
             if (FilterApplicationEvents(e.Name))
                 return;
 
+            // Mono reports a finished download moved out of the database folder as a rename,
+            // where Windows reports a create; it is handled as the create it is.
+            if (FilterApplicationEvents(e.OldName))
+            {
+                OnFileCreated(sender, new FileSystemEventArgs(WatcherChangeTypes.Created, ((FileSystemWatcher)sender).Path, e.Name));
+                return;
+            }
+
             // The old name is passed so that renaming an account folder itself is not dropped.
             if (FilterNonAccountEvents(e.Name, e.OldName))
                 return;
