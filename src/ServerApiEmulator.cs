@@ -127,10 +127,12 @@ namespace Norvinix
                 if (eventResult != EventHandlingResult.SUCCESS)
                     return eventResult;
 
-                // the emulated upload gives the new item its remote id and name, which later
-                // events on it require
-                evt.RelatedItem.RemoteId = Guid.NewGuid().ToString("N");
-                evt.RelatedItem.RemoteName = evt.ItemName;
+                // the emulated upload gives a new item the remote id that later events on it
+                // require; its remote name stays empty, as for an item the server never listed.
+                // An item the database already holds keeps its ids.
+                bool bKnownItem = evt.IsFolder ? DbAPI.Instance.GetFolderId(evt.Path).HasValue : DbAPI.Instance.GetFileId(evt.ItemName, evt.ParentPath).HasValue;
+                if (!bKnownItem)
+                    evt.RelatedItem.RemoteId = Guid.NewGuid().ToString("N");
 
                 // update the mock database
                 long id = DbAPI.Instance.AddFileOrFolder(createEvt, evt.RelatedItem);

@@ -112,6 +112,10 @@ namespace Norvinix.Tests
         [Fact]
         public void Job4_ConflictIsAnsweredThroughTheDialog()
         {
+            // A file made only here must survive the full listing of the next start.
+            File.WriteAllText(m_env.StoragePath("Team", "Documents", "keep.txt"), "local only");
+            Assert.True(TestEnvironment.WaitUntil(() => DbAPI.Instance.GetFileId("keep.txt", Path.Combine("Team", "Documents")).HasValue));
+
             // Both sides change a.txt while signed out; at the next start the local change found
             // by the scan and the server's change meet in the queues.
             m_env.App.Logout();
@@ -128,6 +132,7 @@ namespace Norvinix.Tests
             }));
 
             Assert.True(TestEnvironment.WaitUntil(() => HasContent(m_env.StoragePath("Team", "Documents", "a.txt"), "server edit")));
+            Assert.True(HasContent(m_env.StoragePath("Team", "Documents", "keep.txt"), "local only"));
         }
 
         [Fact]
