@@ -116,6 +116,25 @@ namespace Norvinix
             }
         }
 
+        /// <summary>
+        /// Runs a step that may wait for the worker threads. On the UI thread the window's
+        /// messages are pumped meanwhile, since those threads Invoke on it.
+        /// </summary>
+        private void RunBlocking(Action action)
+        {
+            if (m_statusWindow.InvokeRequired)
+            {
+                action();
+                return;
+            }
+
+            var task = Task.Run(action);
+            while (!task.Wait(20))
+            {
+                Application.DoEvents();
+            }
+        }
+
         private void OnTrayIcon_Clicked(object sender, MouseEventArgs e)
         {
             if (m_statusWindow.Visible)
@@ -384,7 +403,7 @@ namespace Norvinix
         /// </summary>
         public void Logout()
         {
-            StopSync();
+            RunBlocking(StopSync);
             LocalConfiguration.Settings.UserAccount.AccessToken = "";
             LocalConfiguration.Settings.UserAccount.RefreshToken = "";
             LocalConfiguration.Settings.UserAccount.ValidUntil = 0;
@@ -398,17 +417,25 @@ namespace Norvinix
         {
             ProcessUtils.RequestApplicationShutdown();
             m_pollTrigger.Set();
-            FileSystemMonitor.Instance.StopMonitoringAllPaths();
-            LocalFSEventQueue.Instance.AbortEventProcessing();
-            RemoteFSEventQueue.Instance.AbortEventProcessing();
-            lock (m_syncLock)
+            RunBlocking(() =>
             {
-                DbAPI.Instance.CloseDB();
-            }
-            LocalConfiguration.Save();
-            m_trayIcon.Visible = false;
-            m_trayIcon.Dispose();
-            Application.Exit();
+                FileSystemMonitor.Instance.StopMonitoringAllPaths();
+                LocalFSEventQueue.Instance.AbortEventProcessing();
+                RemoteFSEventQueue.Instance.AbortEventProcessing();
+                lock (m_syncLock)
+                {
+                    DbAPI.Instance.CloseDB();
+                }
+                LocalConfiguration.Save();
+            });
+            // ExitThread ends the message loop; Application.Exit would ask the status window to
+            // close, which it refuses so that it can only hide.
+            RunOnUIThread(() =>
+            {
+                m_trayIcon.Visible = false;
+                m_trayIcon.Dispose();
+                Application.ExitThread();
+            });
         }
 
         /// <summary>
@@ -443,7 +470,7 @@ namespace Norvinix
         /// </summary>
         public int SwitchStorageLocation(string oldPath, string newPath)
         {
-            StopSync();
+            RunBlocking(StopSync);
 
             bool bCopied = false;
             try

@@ -38,6 +38,7 @@ namespace Norvinix.Tests
     {
         public NorvinixDesktopApp App { get; private set; }
         public Thread UIThread { get; }
+        private Control m_uiInvoker;
 
         public DesktopAppFixture()
         {
@@ -46,6 +47,8 @@ namespace Norvinix.Tests
             UIThread = new Thread(() =>
             {
                 App = new NorvinixDesktopApp();
+                m_uiInvoker = new Control();
+                m_uiInvoker.CreateControl();
                 ready.Set();
                 Application.Run();
             });
@@ -55,6 +58,12 @@ namespace Norvinix.Tests
             ready.WaitOne();
             App.Start();
         }
+
+        /// <summary>
+        /// Runs a menu or window action on the UI thread, where the program calls it.
+        /// </summary>
+        public T OnUIThread<T>(Func<T> action) => (T)m_uiInvoker.Invoke(action);
+        public void OnUIThread(Action action) => m_uiInvoker.Invoke(action);
 
         public string StoragePath(params string[] parts) => Path.Combine(new[] { LocalConfiguration.Settings.LocalStoragePath }.Concat(parts).ToArray());
         public string ServedPath(params string[] parts) => Path.Combine(new[] { Served }.Concat(parts).ToArray());
@@ -118,7 +127,7 @@ namespace Norvinix.Tests
 
             // Both sides change a.txt while signed out; at the next start the local change found
             // by the scan and the server's change meet in the queues.
-            m_env.App.Logout();
+            m_env.OnUIThread(m_env.App.Logout);
             File.WriteAllText(m_env.ServedPath("Team", "Documents", "a.txt"), "server edit");
             File.WriteAllText(m_env.StoragePath("Team", "Documents", "a.txt"), "local edit");
             m_env.App.Start();
@@ -138,14 +147,14 @@ namespace Norvinix.Tests
         [Fact]
         public void Job5_PauseHoldsServerChangesAndResumeBringsThem()
         {
-            m_env.App.UserPauseSynchronization();
+            m_env.OnUIThread(m_env.App.UserPauseSynchronization);
             Assert.True(m_env.App.SynchronizationPaused);
             File.WriteAllText(m_env.ServedPath("Team", "Documents", "c.txt"), "while paused");
             m_env.App.TriggerManualSync();
             Thread.Sleep(3000);
             Assert.False(File.Exists(m_env.StoragePath("Team", "Documents", "c.txt")));
 
-            m_env.App.UserResumeSynchronization();
+            m_env.OnUIThread(m_env.App.UserResumeSynchronization);
             Assert.True(TestEnvironment.WaitUntil(() => HasContent(m_env.StoragePath("Team", "Documents", "c.txt"), "while paused")));
         }
 
@@ -155,12 +164,12 @@ namespace Norvinix.Tests
             string oldPath = LocalConfiguration.Settings.LocalStoragePath;
             string newPath = Path.Combine(m_env.Root, "storage2");
 
-            Assert.Equal(ProcessUtils.MOVE_SUCCESS, m_env.App.SwitchStorageLocation(oldPath, newPath));
+            Assert.Equal(ProcessUtils.MOVE_SUCCESS, m_env.OnUIThread(() => m_env.App.SwitchStorageLocation(oldPath, newPath)));
             Assert.True(HasContent(Path.Combine(newPath, "Team", "Documents", "b.txt"), "from server"));
             Assert.False(Directory.Exists(Path.Combine(oldPath, "Team")));
 
             LocalConfiguration.Settings.LocalStoragePath = newPath;
-            m_env.App.OnStorageConfigured();
+            m_env.OnUIThread(m_env.App.OnStorageConfigured);
             File.WriteAllText(m_env.ServedPath("Team", "Documents", "d.txt"), "after switch");
             m_env.App.TriggerManualSync();
             Assert.True(TestEnvironment.WaitUntil(() => HasContent(Path.Combine(newPath, "Team", "Documents", "d.txt"), "after switch")));
@@ -169,7 +178,7 @@ namespace Norvinix.Tests
         [Fact]
         public void Job7_LogoutClearsTheTokensAndStopsSyncing()
         {
-            m_env.App.Logout();
+            m_env.OnUIThread(m_env.App.Logout);
             Assert.Equal("", LocalConfiguration.Settings.UserAccount.AccessToken);
             Assert.Equal("", LocalConfiguration.Settings.UserAccount.RefreshToken);
 
@@ -182,7 +191,7 @@ namespace Norvinix.Tests
         [Fact]
         public void Job8_ExitEndsTheProgramAndSavesTheSettings()
         {
-            m_env.App.Exit_Clicked(null, EventArgs.Empty);
+            m_env.OnUIThread(() => m_env.App.Exit_Clicked(null, EventArgs.Empty));
 
             Assert.True(ProcessUtils.IsApplicationShutdownRequested());
             Assert.True(m_env.UIThread.Join(TimeSpan.FromSeconds(30)));
