@@ -52,7 +52,7 @@ namespace Norvinix.Util
         /// </summary>
         public string MirrorPath { get; set; } = Path.Combine(AppDataFolder, "Mirror");
         public string HomepageURL { get; set; } = "http://127.0.0.1:8090/";
-        public string UpdateURL { get; set; } = "http://127.0.0.1:8090/update.json";
+        public string UpdateURL { get; set; } = "http://127.0.0.1:8090/update.xml";
         /// <summary>
         /// Milliseconds a local event ages before it is handled.
         /// </summary>

@@ -27,6 +27,8 @@ namespace Norvinix.Tests
             Directory.CreateDirectory(Path.Combine(Served, "Team", "Documents", "Reports"));
             File.WriteAllText(Path.Combine(Served, "Team", "Documents", "Reports", "r.txt"), "report");
             Directory.CreateDirectory(Mirror);
+            Directory.CreateDirectory(Path.Combine(Root, "www"));
+            File.WriteAllText(Path.Combine(Root, "www", "update.xml"), "<item><version>99.0.0.0</version><url>setup.bin</url></item>");
 
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
             string stubs = FindStubsFolder();
@@ -36,7 +38,7 @@ namespace Norvinix.Tests
             }
 
             int port = FreePort();
-            Server = new NorvinixStubServer.StubServer(port, Served, null, tokenLifetimeSeconds);
+            Server = new NorvinixStubServer.StubServer(port, Served, Path.Combine(Root, "www"), tokenLifetimeSeconds);
             Server.Start();
 
             var settings = LocalConfiguration.Settings;
