@@ -1,8 +1,6 @@
 using Norvinix.Util;
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 
 namespace Norvinix.Tests
@@ -37,14 +35,14 @@ namespace Norvinix.Tests
                 Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             }
 
-            int port = FreePort();
+            int port = NorvinixStubServer.StubServer.FreePort();
             Server = new NorvinixStubServer.StubServer(port, Served, Path.Combine(Root, "www"), tokenLifetimeSeconds);
             Server.Start();
 
             var settings = LocalConfiguration.Settings;
             settings.ApiSettings.ServerURL = $"http://127.0.0.1:{port}/api/";
             settings.OpenidSettings.OpenidAuthorityURL = $"http://127.0.0.1:{port}/oidc";
-            settings.OpenidSettings.RedirectPort = FreePort();
+            settings.OpenidSettings.RedirectPort = NorvinixStubServer.StubServer.FreePort();
             settings.OpenidSettings.LoginTimeout = 30;
             settings.UpdateURL = $"http://127.0.0.1:{port}/update.xml";
             settings.HomepageURL = $"http://127.0.0.1:{port}/";
@@ -67,15 +65,6 @@ namespace Norvinix.Tests
                 }
             }
             throw new DirectoryNotFoundException("stubs/xdg-open not found above " + AppDomain.CurrentDomain.BaseDirectory);
-        }
-
-        public static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         /// <summary>
