@@ -503,10 +503,22 @@ namespace Norvinix
             if (m_hsIgnoreRenamePath.Remove(e.Name))
                 return;
 
+            bool isFolder = m_folderWatchers.Contains(sender as FileSystemWatcher);
+
+            // Mono reports a move into another folder as a rename, where Windows reports a delete
+            // plus a create that the queue pairs into a move; it is handled as those two.
+            if (Path.GetDirectoryName(e.OldName) != Path.GetDirectoryName(e.Name))
+            {
+                if (isFolder)
+                    ReplaceCachedDirectory(e.OldFullPath, e.FullPath);
+                OnFileDeleted(sender, new FileSystemEventArgs(WatcherChangeTypes.Deleted, ((FileSystemWatcher)sender).Path, e.OldName));
+                OnFileCreated(sender, new FileSystemEventArgs(WatcherChangeTypes.Created, ((FileSystemWatcher)sender).Path, e.Name));
+                return;
+            }
+
             /* log */
             logger.Debug("ENQUEUE: <Renamed> " + e.OldName + " -> " + e.Name);
 
-            bool isFolder = m_folderWatchers.Contains(sender as FileSystemWatcher);
             // The cache moves only for reported folder renames; suppressed ones rely on the
             // caller's AddRenameIgnoreFilterAndUpdateDirCache.
             if (isFolder)

@@ -13,6 +13,15 @@ namespace Norvinix
         private static readonly ILog logger = LogManager.GetLogger(typeof(LocalActionExecutor));
 
         private ManualResetEvent m_shutdownEvent = new ManualResetEvent(false);
+
+        /// <summary>
+        /// Mono's folder watcher reports this program's File.Move as a create of the new path plus
+        /// a delete of the old one and no change, and a move over an existing file as a create
+        /// alone; the rename, change and delete filters set for Windows would stay unused there
+        /// and hide the user's next change.
+        /// </summary>
+        private static readonly bool s_bMonoWatcher = Environment.OSVersion.Platform == PlatformID.Unix;
+
         public LocalActionExecutor()
         {
         }
@@ -218,7 +227,8 @@ namespace Norvinix
                         try
                         {
                             FileSystemMonitor.Instance.AddCreateIgnoreFilter(evt.Path);
-                            FileSystemMonitor.Instance.AddChangeIgnoreFilter(evt.Path);
+                            if (!s_bMonoWatcher)
+                                FileSystemMonitor.Instance.AddChangeIgnoreFilter(evt.Path);
 
                             if (lastModifiedTS != null)
                             {
@@ -418,7 +428,8 @@ namespace Norvinix
                     {
                         try
                         {
-                            FileSystemMonitor.Instance.AddDeleteIgnoreFilter(evt.Path);
+                            if (!s_bMonoWatcher)
+                                FileSystemMonitor.Instance.AddDeleteIgnoreFilter(evt.Path);
                             FileSystemMonitor.Instance.AddCreateIgnoreFilter(evt.Path);
                             string absolutePath = Path.Combine(LocalConfiguration.Settings.LocalStoragePath, evt.Path);
                             File.Move(tempFilePath, absolutePath, true);
@@ -524,7 +535,13 @@ namespace Norvinix
                         }
                         else
                         {
-                            FileSystemMonitor.Instance.AddRenameIgnoreFilter(rnEvt.Path);
+                            if (s_bMonoWatcher)
+                            {
+                                FileSystemMonitor.Instance.AddCreateIgnoreFilter(rnEvt.Path);
+                                FileSystemMonitor.Instance.AddDeleteIgnoreFilter(rnEvt.OldPath);
+                            }
+                            else
+                                FileSystemMonitor.Instance.AddRenameIgnoreFilter(rnEvt.Path);
                             File.Move(absOldPath, absNewPath);
                         }
 
@@ -548,6 +565,8 @@ namespace Norvinix
                     {
                         CheckRepeatedAndLogWarning(evt, "Failed to complete File.RENAMED operation: ", ex);
                         FileSystemMonitor.Instance.RemoveRenameIgnoreFilter(rnEvt.Path);
+                        FileSystemMonitor.Instance.RemoveCreateIgnoreFilter(rnEvt.Path);
+                        FileSystemMonitor.Instance.RemoveDeleteIgnoreFilter(rnEvt.OldPath);
                         return new EventHandlingResult(EventHandlingResultEnum.IOException, ex);
                     }
                 }
@@ -678,6 +697,9 @@ namespace Norvinix
                     {
                         if (Directory.Exists(absolutePath))
                         {
+                            // The folder's contents are reported deleted too, each on its own.
+                            foreach (string entry in Directory.GetFileSystemEntries(absolutePath, "*", SearchOption.AllDirectories))
+                                FileSystemMonitor.Instance.AddDeleteIgnoreFilter(Path.Combine(evt.Path, Path.GetRelativePath(absolutePath, entry)));
                             FileSystemMonitor.Instance.AddDeleteIgnoreFilterAndUpdateDirCache(evt.Path, absolutePath);
                             Directory.Delete(absolutePath, true);
                         }

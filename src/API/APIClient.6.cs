@@ -199,7 +199,7 @@ namespace Norvinix.API
 							{
 								// The filter is set before the move so the watcher does not report
 								// the move as a user change.
-								FileSystemMonitor.Instance.AddRenameIgnoreFilterAndUpdateDirCache(accDto.FolderName, oldFullPath, newFullPath);
+								FileSystemMonitor.Instance.AddRenameIgnoreFilterAndUpdateDirCache(accountFolderName, oldFullPath, newFullPath);
 								Directory.Move(oldFullPath, newFullPath);
 								//need to update file paths recursively, or the local DB won't know where the file is
 								DbAPI.Instance.RenameFolderByPath(accountFolderName, accountName, accDto.FolderName);
@@ -216,7 +216,7 @@ namespace Norvinix.API
 
 							// On failure the ignore filter is removed and the stored names are
 							// left as they were, so the old folder keeps being used.
-							FileSystemMonitor.Instance.RemoveRenameIgnoreFilterAndUpdateDirCache(accDto.FolderName, oldFullPath, newFullPath);
+							FileSystemMonitor.Instance.RemoveRenameIgnoreFilterAndUpdateDirCache(accountFolderName, oldFullPath, newFullPath);
 							logger.Error("Failed to rename account directory(Will use current one until next time): ", e);
 						}
 					}
