@@ -4,6 +4,7 @@ using System.IO;
 using log4net;
 
 using Norvinix.Dto;
+using Norvinix.Util;
 
 
 namespace Norvinix
@@ -120,9 +121,10 @@ namespace Norvinix
                 {                      
                     if (fileContent != null)
                     {
-                        // FileMode.Open does not truncate: new content shorter than the old file
-                        // leaves the old tail bytes in place.
-                        var fStrm = new FileStream(sFullPath, System.IO.FileMode.Open, FileAccess.Write, FileShare.Read);
+                        // A downloaded file is not in the mirror yet; FileMode.Create makes it or
+                        // truncates it, so no old bytes are left behind.
+                        Directory.CreateDirectory(Path.GetDirectoryName(sFullPath));
+                        var fStrm = new FileStream(sFullPath, System.IO.FileMode.Create, FileAccess.Write, FileShare.Read);
                         fileContent.CopyTo(fStrm);
                         fileContent.Close();
                         fStrm.Close();
@@ -158,8 +160,15 @@ namespace Norvinix
             {
                 string sOldPath = Path.Combine(m_sRootPath, oldName);
                 string sNewPath = Path.Combine(m_sRootPath, newName);
+                Directory.CreateDirectory(Path.GetDirectoryName(sNewPath));
 
-                if (bIsFolder)
+                // The mirror holds only what local events made, so a downloaded item it lacks is
+                // taken from the storage folder at its new path.
+                if (!File.Exists(sOldPath) && !Directory.Exists(sOldPath))
+                {
+                    CopyFromStorage(bIsFolder, Path.Combine(LocalConfiguration.Settings.LocalStoragePath, newName), sNewPath);
+                }
+                else if (bIsFolder)
                 {                   
                     Directory.Move(sOldPath, sNewPath);
                 }
@@ -177,6 +186,24 @@ namespace Norvinix
             return EventHandlingResult.SUCCESS;
         }
 
+        private static void CopyFromStorage(bool bIsFolder, string sSourcePath, string sTargetPath)
+        {
+            if (!bIsFolder)
+            {
+                File.Copy(sSourcePath, sTargetPath, true);
+                return;
+            }
+            Directory.CreateDirectory(sTargetPath);
+            foreach (string file in Directory.GetFiles(sSourcePath))
+            {
+                File.Copy(file, Path.Combine(sTargetPath, Path.GetFileName(file)), true);
+            }
+            foreach (string dir in Directory.GetDirectories(sSourcePath))
+            {
+                CopyFromStorage(true, dir, Path.Combine(sTargetPath, Path.GetFileName(dir)));
+            }
+        }
+
         public EventHandlingResult ExecuteDeletedEvent(DeletedEvent deletedEvent)
         {
             try
@@ -184,8 +211,10 @@ namespace Norvinix
                 string sFullPath = Path.Combine(m_sRootPath, deletedEvent.Path);
                 if ( deletedEvent.IsFolder )
                 {
-                    // Deletes recursively, so the folder's contents go with it.
-                    Directory.Delete(sFullPath, true);                                        
+                    // Deletes recursively, so the folder's contents go with it; a downloaded
+                    // folder the mirror never held has nothing to delete.
+                    if (Directory.Exists(sFullPath))
+                        Directory.Delete(sFullPath, true);                                        
                 }
                 else
                 {

@@ -130,7 +130,7 @@ namespace Norvinix
                 // the emulated upload gives a new item the remote id that later events on it
                 // require; its remote name stays empty, as for an item the server never listed.
                 // An item the database already holds keeps its ids.
-                bool bKnownItem = evt.IsFolder ? DbAPI.Instance.GetFolderId(evt.Path).HasValue : DbAPI.Instance.GetFileId(evt.ItemName, evt.ParentPath).HasValue;
+                bool bKnownItem = evt.IsFolder ? DbAPI.Instance.GetCachedFolder(evt.Path) != null : DbAPI.Instance.GetFileId(evt.ItemName, evt.ParentPath).HasValue;
                 if (!bKnownItem)
                     evt.RelatedItem.RemoteId = Guid.NewGuid().ToString("N");
 
