@@ -84,7 +84,8 @@ namespace Norvinix
                     {
                         m_statusWindow.UpdateStatus("Not signed in", EStatusIcon.PauseV3);
                         ShowBalloonNotification("Norvinix", "Sign-in failed", ToolTipIcon.Error);
-                        m_statusWindow.ToggleOptionsState();
+                        // Setup stays enabled so that the user can sign in again.
+                        m_statusWindow.EnableConfigureOption(true);
                         return;
                     }
                     LocalConfiguration.Save();
@@ -165,11 +166,19 @@ namespace Norvinix
         }
 
         /// <summary>
-        /// The Setup menu item.
+        /// The Setup menu item: signed out, it signs in as the start does; signed in, it opens the
+        /// Settings window.
         /// </summary>
         public void OnLoginMenu_Clicked(object sender, EventArgs e)
         {
-            ShowSettings();
+            if (m_bSyncActive || OpenID.isTokenValid())
+            {
+                ShowSettings();
+            }
+            else
+            {
+                Start();
+            }
         }
 
         /// <summary>
@@ -399,7 +408,7 @@ namespace Norvinix
         }
 
         /// <summary>
-        /// Clears the tokens, stops syncing and empties the window's list.
+        /// Clears the tokens, stops syncing and empties the window's list; Setup then signs in again.
         /// </summary>
         public void Logout()
         {
@@ -408,7 +417,7 @@ namespace Norvinix
             LocalConfiguration.Settings.UserAccount.RefreshToken = "";
             LocalConfiguration.Settings.UserAccount.ValidUntil = 0;
             LocalConfiguration.Save();
-            m_statusWindow.EnableConfigureOption(false);
+            m_statusWindow.EnableConfigureOption(true);
             m_statusWindow.UpdateStatus("Signed out", EStatusIcon.PauseV3);
             m_statusWindow.OnLogout();
         }
