@@ -38,10 +38,15 @@ namespace Norvinix.Tests
     {
         public NorvinixDesktopApp App { get; private set; }
         public Thread UIThread { get; }
+        /// <summary>
+        /// The program's log: what the folder monitor queued and what went wrong.
+        /// </summary>
+        public log4net.Appender.MemoryAppender Log { get; } = new log4net.Appender.MemoryAppender();
         private Control m_uiInvoker;
 
         public DesktopAppFixture()
         {
+            log4net.Config.BasicConfigurator.Configure(log4net.LogManager.GetRepository(typeof(NorvinixDesktopApp).Assembly), Log);
             LocalConfiguration.Settings.LocalEventDelay = 2000;
             var ready = new ManualResetEvent(false);
             UIThread = new Thread(() =>
@@ -85,6 +90,54 @@ namespace Norvinix.Tests
 
         private static bool HasContent(string path, string content) => File.Exists(path) && File.ReadAllText(path) == content;
 
+        /// <summary>
+        /// A user's move or rename, which the folder watcher sees as the system's rename.
+        /// </summary>
+        private static void Mv(string from, string to)
+        {
+            using (var mv = System.Diagnostics.Process.Start("mv", $"\"{from}\" \"{to}\""))
+            {
+                mv.WaitForExit();
+                Assert.Equal(0, mv.ExitCode);
+            }
+        }
+
+        private string Mirror(params string[] parts) => Path.Combine(new[] { m_env.Mirror }.Concat(parts).ToArray());
+
+        /// <summary>
+        /// What the folder monitor queued and what was logged as an error since the log was cleared.
+        /// </summary>
+        private string[] LocalEventsAndErrors() => m_env.Log.GetEvents()
+            .Where(e => e.Level >= log4net.Core.Level.Error || e.RenderedMessage.StartsWith("ENQUEUE:"))
+            .Select(e => e.RenderedMessage).ToArray();
+
+        /// <summary>
+        /// Serves the files, waits until they are downloaded, and clears the log.
+        /// </summary>
+        private void ServeAndDownload(params string[] relativePaths)
+        {
+            foreach (string rel in relativePaths)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(m_env.ServedPath(rel)));
+                File.WriteAllText(m_env.ServedPath(rel), rel);
+            }
+            m_env.App.TriggerManualSync();
+            Assert.True(TestEnvironment.WaitUntil(() => relativePaths.All(rel => HasContent(m_env.StoragePath(rel), rel))));
+            Thread.Sleep(1000);
+            m_env.Log.Clear();
+        }
+
+        /// <summary>
+        /// A server change applied here must not come back from the folder monitor as a local one.
+        /// </summary>
+        private void AssertAppliedWithoutLocalEvent(Func<bool> applied)
+        {
+            m_env.App.TriggerManualSync();
+            Assert.True(TestEnvironment.WaitUntil(applied));
+            Thread.Sleep(1000);
+            Assert.Empty(LocalEventsAndErrors());
+        }
+
         [Fact]
         public void Job1_StartSignsInAndDownloadsTheServedTree()
         {
@@ -117,6 +170,111 @@ namespace Norvinix.Tests
 
             File.Delete(m_env.StoragePath("Team", "Documents", "renamed.txt"));
             Assert.True(TestEnvironment.WaitUntil(() => !File.Exists(Path.Combine(m_env.Mirror, folder, "renamed.txt")) && !DbAPI.Instance.GetFileId("renamed.txt", folder).HasValue));
+        }
+
+        [Fact]
+        public void Job3a_LocalEditOfADownloadedFileReachesMirrorAndDb()
+        {
+            string reports = Path.Combine("Team", "Documents", "Reports");
+            m_env.Log.Clear();
+            // An append is reported as one change, which a leftover filter would swallow.
+            File.AppendAllText(m_env.StoragePath(reports, "r.txt"), ", edited here");
+            Assert.True(TestEnvironment.WaitUntil(() => HasContent(Mirror(reports, "r.txt"), "report, edited here")));
+            File.WriteAllText(m_env.StoragePath(reports, "r.txt"), "r");
+
+            Assert.True(TestEnvironment.WaitUntil(() => HasContent(Mirror(reports, "r.txt"), "r")));
+            string md5 = string.Concat(System.Security.Cryptography.MD5.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes("r")).Select(b => b.ToString("x2")));
+            Assert.True(TestEnvironment.WaitUntil(() => DbAPI.Instance.GetFileInfoWithoutParent("r.txt", DbAPI.Instance.GetCachedFolder(reports)).MD5 == md5));
+            Assert.DoesNotContain(LocalEventsAndErrors(), m => !m.StartsWith("ENQUEUE: <Changed>"));
+        }
+
+        [Fact]
+        public void Job3b_LocalRenameOfADownloadedFileAndFolderReachMirrorAndDb()
+        {
+            string documents = Path.Combine("Team", "Documents");
+            ServeAndDownload("Team/Documents/Named/n.txt");
+
+            Mv(m_env.StoragePath(documents, "b.txt"), m_env.StoragePath(documents, "b2.txt"));
+            Assert.True(TestEnvironment.WaitUntil(() => HasContent(Mirror(documents, "b2.txt"), "from server")));
+            Assert.True(TestEnvironment.WaitUntil(() => DbAPI.Instance.GetFileId("b2.txt", documents).HasValue));
+            Assert.False(DbAPI.Instance.GetFileId("b.txt", documents).HasValue);
+
+            Mv(m_env.StoragePath(documents, "Named"), m_env.StoragePath(documents, "Renamed"));
+            Assert.True(TestEnvironment.WaitUntil(() => DbAPI.Instance.GetCachedFolder(Path.Combine(documents, "Renamed")) != null));
+            Assert.True(HasContent(Mirror(documents, "Renamed", "n.txt"), "Team/Documents/Named/n.txt"));
+            Assert.True(DbAPI.Instance.GetFileId("n.txt", Path.Combine(documents, "Renamed")).HasValue);
+            Assert.Equal(2, LocalEventsAndErrors().Count(m => m.StartsWith("ENQUEUE: <Renamed>")));
+            Assert.Equal(2, LocalEventsAndErrors().Length);
+        }
+
+        [Fact]
+        public void Job3c_LocalMoveIntoAnotherFolderReachesMirrorAndDb()
+        {
+            string documents = Path.Combine("Team", "Documents");
+            m_env.Log.Clear();
+            Directory.CreateDirectory(m_env.StoragePath(documents, "Inbox"));
+            Assert.True(TestEnvironment.WaitUntil(() => DbAPI.Instance.GetCachedFolder(Path.Combine(documents, "Inbox")) != null));
+            long? fileId = DbAPI.Instance.GetFileId("b2.txt", documents);
+
+            // A move within one account keeps the database row: it is a move, not a delete and a create.
+            Mv(m_env.StoragePath(documents, "b2.txt"), m_env.StoragePath(documents, "Reports", "b2.txt"));
+            Assert.True(TestEnvironment.WaitUntil(() => DbAPI.Instance.GetFileId("b2.txt", Path.Combine(documents, "Reports")) == fileId));
+            Assert.True(HasContent(Mirror(documents, "Reports", "b2.txt"), "from server"));
+
+            Mv(m_env.StoragePath(documents, "Reports"), m_env.StoragePath(documents, "Inbox", "Reports"));
+            Assert.True(TestEnvironment.WaitUntil(() => DbAPI.Instance.GetCachedFolder(Path.Combine(documents, "Inbox", "Reports")) != null));
+            Assert.Equal(fileId, DbAPI.Instance.GetFileId("b2.txt", Path.Combine(documents, "Inbox", "Reports")));
+            Assert.True(HasContent(Mirror(documents, "Inbox", "Reports", "r.txt"), "r"));
+            Assert.False(Directory.Exists(Mirror(documents, "Reports")));
+            Assert.DoesNotContain(LocalEventsAndErrors(), m => !m.StartsWith("ENQUEUE:"));
+        }
+
+        [Fact]
+        public void Job3d_RemoteFileRenameLeavesNoLocalEvent()
+        {
+            ServeAndDownload("Team/Documents/Remote/f.txt");
+            File.Move(m_env.ServedPath("Team", "Documents", "Remote", "f.txt"), m_env.ServedPath("Team", "Documents", "Remote", "f2.txt"));
+            AssertAppliedWithoutLocalEvent(() => File.Exists(m_env.StoragePath("Team", "Documents", "Remote", "f2.txt")));
+            Assert.False(File.Exists(Mirror("Team", "Documents", "Remote", "f2.txt")));
+        }
+
+        [Fact]
+        public void Job3e_RemoteFolderMoveLeavesNoLocalEvent()
+        {
+            ServeAndDownload("Team/Documents/Remote/Sub/g.txt");
+            Directory.Move(m_env.ServedPath("Team", "Documents", "Remote", "Sub"), m_env.ServedPath("Team", "Documents", "Sub"));
+            AssertAppliedWithoutLocalEvent(() => File.Exists(m_env.StoragePath("Team", "Documents", "Sub", "g.txt")));
+        }
+
+        [Fact]
+        public void Job3f_RemoteFolderDeleteLeavesNoLocalEvent()
+        {
+            ServeAndDownload("Team/Documents/Gone/h.txt", "Team/Documents/Gone/Deep/i.txt");
+            Directory.Delete(m_env.ServedPath("Team", "Documents", "Gone"), true);
+            AssertAppliedWithoutLocalEvent(() => !Directory.Exists(m_env.StoragePath("Team", "Documents", "Gone")));
+        }
+
+        [Fact]
+        public void Job3g_RemoteAccountRenameLeavesNoLocalEvent()
+        {
+            ServeAndDownload("Crew/Documents/c.txt");
+            Directory.Move(m_env.ServedPath("Crew"), m_env.ServedPath("Crew2"));
+            AssertAppliedWithoutLocalEvent(() => File.Exists(m_env.StoragePath("Crew2", "Documents", "c.txt")));
+            Assert.False(Directory.Exists(m_env.StoragePath("Crew")));
+        }
+
+        [Fact]
+        public void Job3h_LocalDeletesOfDownloadedItemsReachDb()
+        {
+            string documents = Path.Combine("Team", "Documents");
+            ServeAndDownload("Team/Documents/Del/k.txt", "Team/Documents/l.txt");
+            File.WriteAllText(m_env.ServedPath("Team", "Documents", "l.txt"), "changed on server");
+            AssertAppliedWithoutLocalEvent(() => HasContent(m_env.StoragePath("Team", "Documents", "l.txt"), "changed on server"));
+
+            File.Delete(m_env.StoragePath("Team", "Documents", "l.txt"));
+            Directory.Delete(m_env.StoragePath("Team", "Documents", "Del"), true);
+            Assert.True(TestEnvironment.WaitUntil(() => !DbAPI.Instance.GetFileId("l.txt", documents).HasValue && DbAPI.Instance.GetCachedFolder(Path.Combine(documents, "Del")) == null));
+            Assert.DoesNotContain(LocalEventsAndErrors(), m => !m.StartsWith("ENQUEUE: <Deleted>"));
         }
 
         [Fact]
@@ -187,6 +345,15 @@ namespace Norvinix.Tests
             m_env.App.TriggerManualSync();
             Thread.Sleep(3000);
             Assert.False(File.Exists(m_env.StoragePath("Team", "Documents", "e.txt")));
+        }
+
+        [Fact]
+        public void Job7b_SetupAfterLogoutSignsInAndSyncsAgain()
+        {
+            m_env.OnUIThread(() => m_env.App.OnLoginMenu_Clicked(null, EventArgs.Empty));
+
+            Assert.True(TestEnvironment.WaitUntil(() => HasContent(m_env.StoragePath("Team", "Documents", "e.txt"), "after logout")));
+            Assert.NotEqual("", LocalConfiguration.Settings.UserAccount.AccessToken);
         }
 
         [Fact]
