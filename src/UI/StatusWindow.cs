@@ -446,11 +446,13 @@ namespace Norvinix.UI
                 }
             }
 
-            if (m_dgvRecent.InvokeRequired)
+            // The window is asked, not the grid: under Mono a child without a handle of its own
+            // answers false on any thread until the window is first shown.
+            if (InvokeRequired)
             {                
                 // After binding, the BindingList raises ListChanged into the grid, so changes must
                 // run on the grid's UI thread. Invoke blocks the caller until that call finishes.
-                m_dgvRecent.Invoke(new InvokeAction(AddRecentAction), new object[] { isFolder, type, name, newpath, oldpath });
+                Invoke(new InvokeAction(AddRecentAction), new object[] { isFolder, type, name, newpath, oldpath });
                 return;
             }
 
@@ -494,9 +496,9 @@ namespace Norvinix.UI
             {
                 return;
             }
-            if (m_lblAppStatus.InvokeRequired)
+            if (InvokeRequired)
             {
-                m_lblAppStatus.Invoke(new EmptyDelegate(UpdatePendingCount));
+                Invoke(new EmptyDelegate(UpdatePendingCount));
                 return;
             }
 
@@ -524,9 +526,9 @@ namespace Norvinix.UI
         private delegate void InvokeStatusUpdate(string currentStatus, EStatusIcon? newStatusIcon);
         public void UpdateStatus(string currentStatus, EStatusIcon? newStatusIcon = null)
         {
-            if (m_lblAppStatus.InvokeRequired)
+            if (InvokeRequired)
             {
-                m_lblAppStatus.Invoke(new InvokeStatusUpdate(UpdateStatus), new object[] { currentStatus, newStatusIcon });
+                Invoke(new InvokeStatusUpdate(UpdateStatus), new object[] { currentStatus, newStatusIcon });
                 return;
             }
 

@@ -157,6 +157,22 @@ namespace Norvinix.Tests
         }
 
         [Fact]
+        public void Job2b_RecentActionFromAQueueIsAddedOnTheUIThreadBeforeTheWindowIsShown()
+        {
+            var window = (Form)typeof(NorvinixDesktopApp).GetField("m_statusWindow", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(m_env.App);
+            Assert.False(window.Visible);
+            var rows = (System.ComponentModel.IBindingList)m_env.OnUIThread(() => ((DataGridView)window.Controls.Find("m_dgvRecent", true).Single()).DataSource);
+            var threads = new List<Thread>();
+            System.ComponentModel.ListChangedEventHandler record = (s, e) => { lock (threads) threads.Add(Thread.CurrentThread); };
+            m_env.OnUIThread(() => rows.ListChanged += record);
+
+            File.WriteAllText(m_env.StoragePath("Team", "Documents", "row.txt"), "listed");
+            Assert.True(TestEnvironment.WaitUntil(() => { lock (threads) return threads.Count > 0; }));
+            m_env.OnUIThread(() => rows.ListChanged -= record);
+            lock (threads) Assert.All(threads, t => Assert.Same(m_env.UIThread, t));
+        }
+
+        [Fact]
         public void Job3_LocalCreateRenameDeleteReachMirrorAndDb()
         {
             string folder = Path.Combine("Team", "Documents");
