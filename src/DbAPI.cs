@@ -139,9 +139,10 @@ namespace Norvinix
 
         private long ExecuteInsertQuery(string statement, object[] paramList)
         {
-            // The INSERT and the rowid select run in one batch on the same connection, so the
-            // returned id belongs to this insert. A null result maps to 0, which callers also
-            // treat as "not added".
+            // The INSERT and the rowid select run in one batch on the same connection, locked so
+            // that no insert from another thread comes between them and the returned id belongs
+            // to this insert. A null result maps to 0, which callers also treat as "not added".
+            lock (m_connection)
             using (var command = new SQLiteCommand(statement + "; SELECT LAST_INSERT_ROWID();", m_connection))
             {
                 for (int i = 0; i < paramList.Length; i++)

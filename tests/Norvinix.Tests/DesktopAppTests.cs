@@ -294,6 +294,27 @@ namespace Norvinix.Tests
         }
 
         [Fact]
+        public void Job3i_FilesAddedFromBothQueuesAtOnceGetTheirOwnRowIds()
+        {
+            // The local and the remote queue write to the database at the same time; the id an
+            // insert returns is the one its hashes are then stored under.
+            string folder = Path.Combine("Team", "Documents");
+            var parent = DbAPI.Instance.GetCachedFolder(folder);
+            var items = Enumerable.Range(0, 400).Select(i => new Dto.FileSystemItem(true, Path.Combine(folder, $"row{i}.txt"), $"row{i}.txt", parent)).ToArray();
+            var queues = Enumerable.Range(0, 2).Select(q => new Thread(() =>
+            {
+                for (int i = q; i < items.Length; i += 2)
+                    DbAPI.Instance.AddFile(items[i]);
+            })).ToArray();
+            Array.ForEach(queues, t => t.Start());
+            Array.ForEach(queues, t => t.Join());
+
+            var stored = items.Select(it => DbAPI.Instance.GetFileId(it.Name, folder)).ToArray();
+            Array.ForEach(items, it => DbAPI.Instance.DeleteFileById(it.Id));
+            Assert.Equal(items.Select(it => (long?)it.Id), stored);
+        }
+
+        [Fact]
         public void Job4_ConflictIsAnsweredThroughTheDialog()
         {
             // A file made only here must survive the full listing of the next start.
