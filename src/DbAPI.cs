@@ -430,7 +430,7 @@ namespace Norvinix
 
         public int RenameFileByLocalId(long localId, string newLocalFileName, string newRemoteFileName)
         {
-            return ExecuteNonQuery("UPDATE Files SET localName = ?, SET remoteName = ? WHERE id = ?;",
+            return ExecuteNonQuery("UPDATE Files SET localName = ?, remoteName = ? WHERE id = ?;",
                 new object[] { newLocalFileName, newRemoteFileName, localId });
         }
 
@@ -487,8 +487,9 @@ namespace Norvinix
         public int DeleteFolderById(long folderId)
         {
             int rowsAffected = 0;
-            // Cascading foreign keys also remove subfolder and file rows. Only the matching folder
-            // is dropped from the cache; cached descendants remain.
+            // Cascading foreign keys also remove subfolder and file rows, so the cached descendants
+            // go with the folder: by their parent links, or by their paths where they were cached
+            // with other parent instances.
             if ((rowsAffected = ExecuteNonQuery("DELETE FROM Folders WHERE id=?;", new object[] { folderId })) > 0)
             {
                 lock (m_folderCache)
@@ -509,7 +510,8 @@ namespace Norvinix
                     {
                         // Removal goes through the IsDeleted flag because the set cannot be
                         // changed while it is being enumerated.
-                        m_folderCache.RemoveWhere(it => it.IsDeleted);
+                        string descendantsPrefix = folderToDelete.Path + Path.DirectorySeparatorChar;
+                        m_folderCache.RemoveWhere(it => it.IsDeleted || it.Path.StartsWith(descendantsPrefix, StringComparison.OrdinalIgnoreCase));
                     }
                 }
             }
@@ -556,9 +558,9 @@ namespace Norvinix
                     var itemID = (long)reader["id"];
                     if (!string.IsNullOrEmpty(md5) || !string.IsNullOrEmpty(sha256))
                     {
-                        // If no timestamp is given, DateTime.Now.Ticks is stored, which is in
-                        // ticks and not Unix seconds like LastModifiedTSUnix.
-                        UpdateFileHash(itemID, md5 ?? "", sha256 ?? "", lastModifiedTS ?? DateTime.Now.Ticks);
+                        // If no timestamp is given, the current time is stored, in Unix seconds
+                        // like LastModifiedTSUnix.
+                        UpdateFileHash(itemID, md5 ?? "", sha256 ?? "", lastModifiedTS ?? DateTimeOffset.UtcNow.ToUnixTimeSeconds());
                     }
                     if (!string.IsNullOrEmpty(remoteId))
                     {
@@ -1479,7 +1481,7 @@ namespace Norvinix
             {
                 while (eventReader.Read())
                 {
-                    var eventType = (int)eventReader["eventType"];
+                    var eventType = (long)eventReader["eventType"];
                     RenamedOrMovedEvent fsEvent;
 
                     var oldPath = eventReader["oldPath"] as string ?? "";
@@ -1498,7 +1500,7 @@ namespace Norvinix
 
                     fsEvent.DbID = (long)eventReader["id"];
 
-                    var isFolder = (int)eventReader["isFolder"];
+                    var isFolder = (long)eventReader["isFolder"];
                     fsEvent.IsFolder = isFolder != 0 ? true : false;
                     // Stored events are restored with NestedItemsProcessed set to true, so their
                     // nested items are not walked again.

@@ -24,61 +24,65 @@ namespace Norvinix.API
             string accountId = parent.Account.UID;
             string folderId = parent.RemoteId;
 
-            StringBuilder sb = new StringBuilder();
-            sb.Append(
-                $"accounts/{accountId}/entities/{folderId}/entities"
-            );
-            sb.Append('?');
-            // page 1, per page 500 because we want to speed up the process
-            sb.Append("page=1");
-            // Only page 1 is requested, so a folder with more than 500 children yields just its
-            // first 500.
-            sb.Append("&per-page=500");
-            sb.Append("&fields=uid,name,type,parentUid");
-            sb.Append("&expand=file,folder");
-
-            string jsonResponse = SendGET_string(sb.ToString());
-            dynamic jsonObject = JsonConvert.DeserializeObject(jsonResponse);
-            // An empty or null response adds nothing for this folder.
-            if (jsonObject == null) return;
-
-            // These sets are scoped to one folder's listing and passed to ToFolder/ToFile; they
-            // are not shared with recursive calls.
+            // These sets are scoped to one folder's listing, over all its pages, and passed to
+            // ToFolder/ToFile; they are not shared with recursive calls.
             HashSet<string> parentsToSkip_folders = new HashSet<string>();
             HashSet<string> parentsToSkip_files = new HashSet<string>();
 
-            foreach (dynamic item in jsonObject)
+            // Pages of 500 are requested until one comes back short, so a folder with more than
+            // 500 children is listed whole.
+            for (int page = 1, received = 500; received == 500; page++)
             {
-                if (ProcessUtils.IsApplicationShutdownRequested())
-                    throw new Exception("Application termiantion requested, aborting operation");
+                StringBuilder sb = new StringBuilder();
+                sb.Append(
+                    $"accounts/{accountId}/entities/{folderId}/entities"
+                );
+                sb.Append('?');
+                sb.Append("page=" + page);
+                // per page 500 because we want to speed up the process
+                sb.Append("&per-page=500");
+                sb.Append("&fields=uid,name,type,parentUid");
+                sb.Append("&expand=file,folder");
 
-                if (item.type == "folder")
+                string jsonResponse = SendGET_string(sb.ToString());
+                dynamic jsonObject = JsonConvert.DeserializeObject(jsonResponse);
+                // An empty or null response adds nothing more for this folder.
+                if (jsonObject == null) return;
+                received = jsonObject.Count;
+
+                foreach (dynamic item in jsonObject)
                 {
-                    dynamic folder = item.folder;
+                    if (ProcessUtils.IsApplicationShutdownRequested())
+                        throw new Exception("Application termiantion requested, aborting operation");
 
-                    if (CheckPermission_CanDownload(folder, "folder", folder.uid as string ?? "no uid"))
+                    if (item.type == "folder")
                     {
-                        FileSystemItem folderContent =
-                            ToFolder(folder, parent, parentsToSkip_folders);
-                        folderContents.AddLast(folderContent);
+                        dynamic folder = item.folder;
 
-                        // Recurses only into folders that passed the permission check, so a denied
-                        // folder's whole subtree is skipped.
-                        GetFolderContentsUsingEntityAPI(folderContents, folderContent);
-                    }
-                }
-                else
-                {
-                    // Types other than folder and file are ignored.
-                    if (item.type == "file")
-                    {
-                        dynamic file = item.file;
-
-                        if (CheckPermission_CanDownload(file, "file", file.uid as string ?? "no uid"))
+                        if (CheckPermission_CanDownload(folder, "folder", (string)folder.uid ?? "no uid"))
                         {
-                            FileSystemItem fileContent =
-                                ToFile(file, parent, parentsToSkip_files);
-                            folderContents.AddLast(fileContent);
+                            FileSystemItem folderContent =
+                                ToFolder(folder, parent, parentsToSkip_folders);
+                            folderContents.AddLast(folderContent);
+
+                            // Recurses only into folders that passed the permission check, so a denied
+                            // folder's whole subtree is skipped.
+                            GetFolderContentsUsingEntityAPI(folderContents, folderContent);
+                        }
+                    }
+                    else
+                    {
+                        // Types other than folder and file are ignored.
+                        if (item.type == "file")
+                        {
+                            dynamic file = item.file;
+
+                            if (CheckPermission_CanDownload(file, "file", (string)file.uid ?? "no uid"))
+                            {
+                                FileSystemItem fileContent =
+                                    ToFile(file, parent, parentsToSkip_files);
+                                folderContents.AddLast(fileContent);
+                            }
                         }
                     }
                 }

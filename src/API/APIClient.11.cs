@@ -38,7 +38,7 @@ namespace Norvinix.API {
 
 				// Files that fail the download-permission check get no record and do not reserve a
 				// name.
-				if (CheckPermission_CanDownload(file, "file", file.uid as string ?? "no uid")) {
+				if (CheckPermission_CanDownload(file, "file", (string)file.uid ?? "no uid")) {
 					FileSystemItem fileInfo = ToFile(file, parent, fileNames);
 
 					folderContents.AddLast(fileInfo);

@@ -117,14 +117,14 @@ namespace Norvinix.API
             {
                 targetFolder
             };
-            // Assumes a folder's descendants follow it directly in the list. A root folder stops
-            // the scan too (Parent null is not checked against the tracked set). If targetFolder
-            // is absent, IndexOf gives -1 and the scan starts at index 0.
+            // Assumes a folder's descendants follow it directly in the list. A root folder (Parent
+            // null) stops the scan too. If targetFolder is absent, IndexOf gives -1 and the scan
+            // starts at index 0.
             int index = accountFiles.IndexOf(targetFolder);
             for (index = index + 1; index < accountFiles.Count; index++)
             {
                 FileSystemItem item = accountFiles[index];
-                if (item.Parent != null && !filesRelatedToTrackedFolder.Contains(item.Parent))
+                if (item.Parent == null || !filesRelatedToTrackedFolder.Contains(item.Parent))
                 {
                     filesRelatedToTrackedFolder.Clear();
                     // Returns the last contiguous descendant. Example: folder at 3, descendants at

@@ -265,7 +265,7 @@ namespace Norvinix.API
                         break;
                     }
                 default:
-                    // This branch only logs the event; it sets no flag here.
+                    result.FullSyncRequired = true;
                     logger.Error("Unsupported 'folder' event received: " + eventData.@event + ", full sync will be performed");
                     break;
             }

@@ -95,8 +95,9 @@ namespace Norvinix.API
 			}
 			else
 			{
-				// Unknown section events are only logged; FullSyncRequired is left unchanged here
-				// despite the message.
+				// Unknown section events cannot be applied step by step, so they fall back to a full
+				// sync.
+				result.FullSyncRequired = true;
 				logger.Error($"Unsupported 'section' event received: {eventType}, full sync will be performed");
 				return;
 			}
@@ -214,9 +215,16 @@ namespace Norvinix.API
 						}catch(Exception e)
                         {
 
-							// On failure the ignore filter is removed and the stored names are
-							// left as they were, so the old folder keeps being used.
-							FileSystemMonitor.Instance.RemoveRenameIgnoreFilterAndUpdateDirCache(accountFolderName, oldFullPath, newFullPath);
+							// On failure the stored names are left as they were, so the old folder
+							// keeps being used: a folder already moved is moved back (its move's
+							// filter stays for the move's own event), else the filter is removed.
+							if (!Directory.Exists(oldFullPath) && Directory.Exists(newFullPath))
+							{
+								FileSystemMonitor.Instance.AddRenameIgnoreFilterAndUpdateDirCache(accDto.FolderName, newFullPath, oldFullPath);
+								Directory.Move(newFullPath, oldFullPath);
+							}
+							else
+								FileSystemMonitor.Instance.RemoveRenameIgnoreFilterAndUpdateDirCache(accountFolderName, oldFullPath, newFullPath);
 							logger.Error("Failed to rename account directory(Will use current one until next time): ", e);
 						}
 					}

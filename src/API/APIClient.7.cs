@@ -114,7 +114,7 @@ namespace Norvinix.API
 
                                 // Items without a uid are checked under the label "no uid" instead
                                 // of a null id.
-                                if (CheckPermission_CanDownload(accountUid, "shared file", file.uid as string ?? "no uid"))
+                                if (CheckPermission_CanDownload(accountUid, "shared file", (string)file.uid ?? "no uid"))
                                 {
                                     FileSystemItem addedNorviNixem = ToFile(file, accountFolder, deletedFoldersStore);
                                     AccountSyncLog.FullSyncResult.AddLast(addedNorviNixem);
@@ -129,7 +129,7 @@ namespace Norvinix.API
                                 if (ProcessUtils.IsApplicationShutdownRequested())
                                     throw new Exception("Application termiantion requested, aborting operation");
 
-                                if (CheckPermission_CanDownload(accountUid, "shared folder", folder.uid as string ?? "no uid"))
+                                if (CheckPermission_CanDownload(accountUid, "shared folder", (string)folder.uid ?? "no uid"))
                                 {
                                     FileSystemItem addedNorviNixem = ToFolder(folder, accountFolder, deletedFoldersStore);
                                     AccountSyncLog.FullSyncResult.AddLast(addedNorviNixem);

@@ -17,35 +17,38 @@ namespace Norvinix.API
     {
         /// <summary>
         /// Collects the account's top-level sections into auditLogResult.FullSyncResult, each
-        /// followed by its contents. Returns without adding anything when the response deserializes
-        /// to null.
+        /// followed by its contents. A page that deserializes to null ends the listing.
         /// </summary>
         private void GetAccountContentsUsingEntitiesAPI(string accountUid, FileSystemItem accountRootFolder, AuditLogResult auditLogResult)
         {
-            StringBuilder url = new();
-            url.Append($"accounts/{accountUid}/entities");
-            url.Append('?');
-            url.Append("page=1");
-            // Only the first page of up to 500 entities is requested, so any entities past 500 are
-            // not seen here.
-            url.Append("&per-page=500");
-            url.Append("&fields=uid,name,type,parentUid,size,permissions,updatedAt,versionUid");
-            url.Append("&expand=file,folder");
-            String json = SendGET_string(url.ToString());
-            dynamic items = JsonConvert.DeserializeObject(json);
-            if (items == null)
-            {
-                return;
-            }
-
             //Go first for all items at root level
             List<dynamic> rootItems = new();
-            foreach (var item in items)
+            // Pages of up to 500 entities are requested until one comes back short, so entities
+            // past the first 500 are seen too.
+            for (int page = 1, received = 500; received == 500; page++)
             {
-                // An entity with no parentUid counts as a root-level section.
-                if ((string) item.parentUid == null)
+                StringBuilder url = new();
+                url.Append($"accounts/{accountUid}/entities");
+                url.Append('?');
+                url.Append("page=" + page);
+                url.Append("&per-page=500");
+                url.Append("&fields=uid,name,type,parentUid,size,permissions,updatedAt,versionUid");
+                url.Append("&expand=file,folder");
+                String json = SendGET_string(url.ToString());
+                dynamic items = JsonConvert.DeserializeObject(json);
+                if (items == null)
                 {
-                    rootItems.Add(item);
+                    break;
+                }
+                received = items.Count;
+
+                foreach (var item in items)
+                {
+                    // An entity with no parentUid counts as a root-level section.
+                    if ((string) item.parentUid == null)
+                    {
+                        rootItems.Add(item);
+                    }
                 }
             }
 
