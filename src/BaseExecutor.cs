@@ -34,8 +34,8 @@ namespace Norvinix
         }
 
         /// <summary>
-        /// Returns null instead of throwing on IOException; bFnf tells a missing file apart from
-        /// other I/O failures such as a sharing violation. Any other exception is rethrown.
+        /// Returns null instead of throwing on IOException; bFnf tells a missing file or folder
+        /// apart from other I/O failures such as a sharing violation. Any other exception is rethrown.
         /// </summary>
         protected HashStreamWrapper TryOpenFileForCopy_absolute(string absolutePathPath, out bool bFnf, out string msg)
         {
@@ -50,7 +50,7 @@ namespace Norvinix
             }
             catch (IOException ioex)
             {
-                bFnf = ioex is FileNotFoundException;
+                bFnf = ioex is FileNotFoundException || ioex is DirectoryNotFoundException;
                 msg = ioex.Message;
 
                 if (m_lastIOExceptionPath != absolutePathPath)

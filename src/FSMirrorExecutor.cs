@@ -90,11 +90,10 @@ namespace Norvinix
                         Directory.CreateDirectory(Path.GetDirectoryName(sFullPath));
                         // FileMode.Create truncates an existing target, so a repeated create
                         // overwrites the mirror copy.
-                        var fStrm = new FileStream(sFullPath, System.IO.FileMode.Create, FileAccess.Write, FileShare.Read);
-                        fileContent.CopyTo(fStrm);
+                        using (var fStrm = new FileStream(sFullPath, System.IO.FileMode.Create, FileAccess.Write, FileShare.Read))
+                            fileContent.CopyTo(fStrm);
                         // This method closes the caller's stream once it has been copied.
                         fileContent.Close();
-                        fStrm.Close();
                     }
                 }
             }
@@ -124,10 +123,9 @@ namespace Norvinix
                         // A downloaded file is not in the mirror yet; FileMode.Create makes it or
                         // truncates it, so no old bytes are left behind.
                         Directory.CreateDirectory(Path.GetDirectoryName(sFullPath));
-                        var fStrm = new FileStream(sFullPath, System.IO.FileMode.Create, FileAccess.Write, FileShare.Read);
-                        fileContent.CopyTo(fStrm);
+                        using (var fStrm = new FileStream(sFullPath, System.IO.FileMode.Create, FileAccess.Write, FileShare.Read))
+                            fileContent.CopyTo(fStrm);
                         fileContent.Close();
-                        fStrm.Close();
                     }
                 }
             }

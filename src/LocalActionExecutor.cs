@@ -206,7 +206,11 @@ namespace Norvinix
                             return new EventHandlingResult(EventHandlingResultEnum.Error);
                         bool res = new APIClient().DownloadFileContents(tmpFileStream, accountId, remoteId, m_shutdownEvent);
                         if (res == false)
+                        {
+                            tmpFileStream.DisposeObject();
+                            File.Delete(tempFilePath);
                             return new EventHandlingResult(EventHandlingResultEnum.Error);
+                        }
 
                         string[] localHashes = tmpFileStream.GetHashes();
                         tmpFileStream.Close();
@@ -262,13 +266,13 @@ namespace Norvinix
                         {
                             md5 = evt.ConflictDetected.ConflictingEvent?.RelatedItem?.MD5 ?? "";
                             sha256 = evt.ConflictDetected.ConflictingEvent?.RelatedItem?.SHA256 ?? "";
-                            lastModifiedTS = evt.ConflictDetected.ConflictingEvent?.RelatedItem?.LastModifiedTSUnix ?? DateTime.Now.Ticks;
+                            lastModifiedTS = evt.ConflictDetected.ConflictingEvent?.RelatedItem?.LastModifiedTSUnix ?? DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                         }
                         else
                         {
                             md5 = evt.ConflictDetected.PrimaryEvent?.RelatedItem?.MD5 ?? "";
                             sha256 = evt.ConflictDetected.PrimaryEvent?.RelatedItem?.SHA256 ?? "";
-                            lastModifiedTS = evt.ConflictDetected.PrimaryEvent?.RelatedItem?.LastModifiedTSUnix ?? DateTime.Now.Ticks;
+                            lastModifiedTS = evt.ConflictDetected.PrimaryEvent?.RelatedItem?.LastModifiedTSUnix ?? DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                         }
                     }
                 }
@@ -290,17 +294,18 @@ namespace Norvinix
                             FileSystemMonitor.Instance.RemoveCreateIgnoreFilter(evt.Path);
 
                             this.CheckRepeatedAndLogWarning(evt, "Failed to complete Folder.CREATED IO operation: ", ex);
+                            return new EventHandlingResult(EventHandlingResultEnum.IOException, ex);
                         }
                     }
                     else if (evt.ConflictDetected.ConflictResolutionOption == EConflictResolutionOption.DiscardLocalApplyRemoteModification)
                     {
                         if (evt.ConflictDetected.PrimaryEvent.RelatedItem == evt.RelatedItem)
                         {
-                            lastModifiedTS = evt.ConflictDetected.ConflictingEvent?.RelatedItem?.LastModifiedTSUnix ?? DateTime.Now.Ticks;
+                            lastModifiedTS = evt.ConflictDetected.ConflictingEvent?.RelatedItem?.LastModifiedTSUnix ?? DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                         }
                         else
                         {
-                            lastModifiedTS = evt.ConflictDetected.PrimaryEvent?.RelatedItem?.LastModifiedTSUnix ?? DateTime.Now.Ticks;
+                            lastModifiedTS = evt.ConflictDetected.PrimaryEvent?.RelatedItem?.LastModifiedTSUnix ?? DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                         }
                     }
                 }
@@ -345,7 +350,11 @@ namespace Norvinix
                         return new EventHandlingResult(EventHandlingResultEnum.Error);
                     bool res = new APIClient().DownloadFileContents(tmpFileStream, accountId, remoteId, m_shutdownEvent);
                     if (res == false)
+                    {
+                        tmpFileStream.DisposeObject();
+                        File.Delete(tempFilePath);
                         return new EventHandlingResult(EventHandlingResultEnum.Error);
+                    }
 
                     string[] localHashes = tmpFileStream.GetHashes();
                     tmpFileStream.Close();
@@ -411,7 +420,17 @@ namespace Norvinix
                         while (File.Exists(newAbsolutePath));
 
                         FileSystemMonitor.Instance.AddSyncDisabledFilter(newPath);
-                        File.Move(tempFilePath, newAbsolutePath, true);
+                        try
+                        {
+                            File.Move(tempFilePath, newAbsolutePath, true);
+                        }
+                        catch (System.Exception ex)
+                        {
+                            FileSystemMonitor.Instance.RemoveSyncDisabledFilter(newPath);
+                            this.CheckRepeatedAndLogWarning(evt, "Failed to complete File.CHANGED operation: ", ex);
+                            File.Delete(tempFilePath);
+                            return new EventHandlingResult(EventHandlingResultEnum.IOException, ex);
+                        }
 
                         FileSystemItem conflictFile = new FileSystemItem(true, evt.ParentPath, newName, evt.RelatedItem.Parent);
                         conflictFile.SyncDisabled = true;

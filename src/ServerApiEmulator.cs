@@ -125,7 +125,11 @@ namespace Norvinix
                 // call mock upload api
                 var eventResult = m_handler.ExecuteCreateEvent(createEvt, hswFileStream);
                 if (eventResult != EventHandlingResult.SUCCESS)
+                {
+                    // The handler closes the file only once it has copied it.
+                    hswFileStream?.Close();
                     return eventResult;
+                }
 
                 // the emulated upload gives a new item the remote id that later events on it
                 // require; its remote name stays empty, as for an item the server never listed.
@@ -171,7 +175,10 @@ namespace Norvinix
                 // call mock upload api                
                 var eventResult = m_handler.ExecuteChangedEvent((ChangedEvent)evt, hswFileStream);
                 if (eventResult != EventHandlingResult.SUCCESS)
+                {
+                    hswFileStream?.Close();
                     return eventResult;
+                }
 
                 // update the mock database
                 if (hswFileStream != null)
