@@ -55,7 +55,8 @@ namespace Norvinix
 
         /// <summary>
         /// One-shot suppressions for changes the client makes itself: each entry is removed by the
-        /// first matching event, so one entry hides one event.
+        /// first matching event, so one entry hides one event. Each set, like the two above, is
+        /// locked on itself: the watcher callbacks read and change them on thread-pool threads.
         /// </summary>
         HashSet<string> m_hsIgnoreChangePath = new HashSet<string>();
         HashSet<string> m_hsIgnoreCreatePath = new HashSet<string>();
@@ -64,7 +65,7 @@ namespace Norvinix
 
         /// <summary>
         /// Full paths of known folders. It is locked because watcher callbacks run on thread-pool
-        /// threads, but PreCacheDirectories adds to it without the lock.
+        /// threads.
         /// </summary>
         HashSet<string> m_cachedDirectories = new HashSet<string>();
 
@@ -148,8 +149,9 @@ namespace Norvinix
 
             // Checked before lower-casing, so this set is case-sensitive while PERMAIGNORED is
             // not.
-            if (m_hsSyncDisabledFilter.Contains(name))
-                return true;
+            lock (m_hsSyncDisabledFilter)
+                if (m_hsSyncDisabledFilter.Contains(name))
+                    return true;
 
             name = name.ToLower();
             if (PERMAIGNORED.Contains(name))
@@ -166,9 +168,12 @@ namespace Norvinix
         {
             // Account folders are stored lower-case so lookups ignore case, as Windows does.
             string accountFolder = accountFolderPath.ToLower();
-            if (!m_lsAccountFolders.Contains(accountFolder))
+            lock (m_lsAccountFolders)
             {
-                m_lsAccountFolders.Add(accountFolder);
+                if (!m_lsAccountFolders.Contains(accountFolder))
+                {
+                    m_lsAccountFolders.Add(accountFolder);
+                }
             }
         }
 
@@ -178,17 +183,21 @@ namespace Norvinix
             // A null new name keeps the old entry, which becomes a case-normalised re-add.
             string newAccountFolder = (newAccountFolderName ?? accountFolderPath).ToLower();
 
-            m_lsAccountFolders.Remove(oldEntry);
-            if (!m_lsAccountFolders.Contains(newAccountFolder))
+            lock (m_lsAccountFolders)
             {
-                m_lsAccountFolders.Add(newAccountFolder);
+                m_lsAccountFolders.Remove(oldEntry);
+                if (!m_lsAccountFolders.Contains(newAccountFolder))
+                {
+                    m_lsAccountFolders.Add(newAccountFolder);
+                }
             }
         }
 
         public void RemoveAccountFolder(string accountFolderPath)
         {
             string entry = accountFolderPath.ToLower();
-            m_lsAccountFolders.Remove(entry);
+            lock (m_lsAccountFolders)
+                m_lsAccountFolders.Remove(entry);
         }
 
         /// <summary>
@@ -205,12 +214,16 @@ namespace Norvinix
             if (index != -1)
             {
                 name = name.Substring(0, index).ToLower();
-                return !m_lsAccountFolders.Contains(name);
+                lock (m_lsAccountFolders)
+                    return !m_lsAccountFolders.Contains(name);
             }
 
-            if (oldName != null && m_lsAccountFolders.Contains(oldName.ToLower()))
+            lock (m_lsAccountFolders)
             {
-                return false;
+                if (oldName != null && m_lsAccountFolders.Contains(oldName.ToLower()))
+                {
+                    return false;
+                }
             }
 
             return true;
@@ -222,44 +235,52 @@ namespace Norvinix
 
         public void AddSyncDisabledFilter(string sPath)
         {
-            m_hsSyncDisabledFilter.Add(sPath);
+            lock (m_hsSyncDisabledFilter)
+                m_hsSyncDisabledFilter.Add(sPath);
         }
 
         public void RemoveSyncDisabledFilter(string sPath)
         {
-            m_hsSyncDisabledFilter.Remove(sPath);
+            lock (m_hsSyncDisabledFilter)
+                m_hsSyncDisabledFilter.Remove(sPath);
         }
 
         public void AddCreateIgnoreFilter(string sPath)
         {
-            m_hsIgnoreCreatePath.Add(sPath);
+            lock (m_hsIgnoreCreatePath)
+                m_hsIgnoreCreatePath.Add(sPath);
         }
 
         public void AddCreateIgnoreFilterAndUpdateDirCache(string sPath, string sRootedPath)
         {
-            m_hsIgnoreCreatePath.Add(sPath);
+            lock (m_hsIgnoreCreatePath)
+                m_hsIgnoreCreatePath.Add(sPath);
             AddCachedDirectory(sRootedPath);
         }
 
         public void AddChangeIgnoreFilter(string sPath)
         {
-            m_hsIgnoreChangePath.Add(sPath);
+            lock (m_hsIgnoreChangePath)
+                m_hsIgnoreChangePath.Add(sPath);
         }
 
         public void AddDeleteIgnoreFilter(string sPath)
         {
-            m_hsIgnoreDeletePath.Add(sPath);
+            lock (m_hsIgnoreDeletePath)
+                m_hsIgnoreDeletePath.Add(sPath);
         }
 
         public void AddDeleteIgnoreFilterAndUpdateDirCache(string sPath, string sRootedPath)
         {
-            m_hsIgnoreDeletePath.Add(sPath);
+            lock (m_hsIgnoreDeletePath)
+                m_hsIgnoreDeletePath.Add(sPath);
             RemoveCachedDirectory(sRootedPath);
         }
 
         public void AddRenameIgnoreFilter(string sPath)
         {
-            m_hsIgnoreRenamePath.Add(sPath);
+            lock (m_hsIgnoreRenamePath)
+                m_hsIgnoreRenamePath.Add(sPath);
         }
 
         public void AddRenameIgnoreFilterAndUpdateDirCache(string sNewPath, string sRootedOldPath, string sRootedNewPath)
@@ -268,7 +289,8 @@ namespace Norvinix
             // event would ever remove the entry and it would hide a later real rename.
             if (m_monitoredPaths.Any())
             {
-                m_hsIgnoreRenamePath.Add(sNewPath);
+                lock (m_hsIgnoreRenamePath)
+                    m_hsIgnoreRenamePath.Add(sNewPath);
             }
 
             // update cached directories, which are pre-rooted paths
@@ -277,12 +299,15 @@ namespace Norvinix
 
         public bool RemoveCreateIgnoreFilter(string sPath)
         {
-            return m_hsIgnoreCreatePath.Remove(sPath);
+            lock (m_hsIgnoreCreatePath)
+                return m_hsIgnoreCreatePath.Remove(sPath);
         }
 
         public bool RemoveCreateIgnoreFilterAndUpdateDirCache(string sPath, string sRootedPath)
         {
-            bool removed = m_hsIgnoreCreatePath.Remove(sPath);
+            bool removed;
+            lock (m_hsIgnoreCreatePath)
+                removed = m_hsIgnoreCreatePath.Remove(sPath);
             RemoveCachedDirectory(sRootedPath);
 
             return removed;
@@ -290,17 +315,21 @@ namespace Norvinix
 
         public bool RemoveChangeIgnoreFilter(string sPath)
         {
-            return m_hsIgnoreChangePath.Remove(sPath);
+            lock (m_hsIgnoreChangePath)
+                return m_hsIgnoreChangePath.Remove(sPath);
         }
 
         public bool RemoveDeleteIgnoreFilter(string sPath)
         {
-            return m_hsIgnoreDeletePath.Remove(sPath);
+            lock (m_hsIgnoreDeletePath)
+                return m_hsIgnoreDeletePath.Remove(sPath);
         }
 
         public bool RemoveDeleteIgnoreFilterAndUpdateDirCache(string sPath, string sRootedPath)
         {
-            bool removed = m_hsIgnoreDeletePath.Remove(sPath);
+            bool removed;
+            lock (m_hsIgnoreDeletePath)
+                removed = m_hsIgnoreDeletePath.Remove(sPath);
             AddCachedDirectory(sRootedPath);
 
             return removed;
@@ -308,14 +337,17 @@ namespace Norvinix
 
         public bool RemoveRenameIgnoreFilter(string sPath)
         {
-            return m_hsIgnoreRenamePath.Remove(sPath);
+            lock (m_hsIgnoreRenamePath)
+                return m_hsIgnoreRenamePath.Remove(sPath);
         }
 
         public bool RemoveRenameIgnoreFilterAndUpdateDirCache(string sNewPath, string sRootedOldPath, string sRootedNewPath)
         {
             // Undoes AddRenameIgnoreFilterAndUpdateDirCache by swapping the cached paths back from
             // new to old.
-            bool removed = m_hsIgnoreRenamePath.Remove(sNewPath);
+            bool removed;
+            lock (m_hsIgnoreRenamePath)
+                removed = m_hsIgnoreRenamePath.Remove(sNewPath);
             // update cached directories, which are pre-rooted paths
             ReplaceCachedDirectory(sRootedNewPath, sRootedOldPath);
 
@@ -391,8 +423,9 @@ namespace Norvinix
 
             // Remove both checks and consumes the suppression, so only the first matching change
             // is skipped.
-            if (m_hsIgnoreChangePath.Remove(e.Name))
-                return;
+            lock (m_hsIgnoreChangePath)
+                if (m_hsIgnoreChangePath.Remove(e.Name))
+                    return;
 
             /* skip changed events for cached directories */
             if (m_fileWatchers.Contains(sender as FileSystemWatcher) && IsCachedDirectory(e.FullPath))
@@ -431,8 +464,9 @@ namespace Norvinix
             }
 
             // The create suppression is consumed here, after the folder cache is updated.
-            if (m_hsIgnoreCreatePath.Remove(e.Name))
-                return;
+            lock (m_hsIgnoreCreatePath)
+                if (m_hsIgnoreCreatePath.Remove(e.Name))
+                    return;
 
             /* log */
             logger.Debug("ENQUEUE: <Created> " + e.Name);
@@ -459,8 +493,9 @@ namespace Norvinix
 
             // A suppressed delete returns before the cache update, so the caller keeps the cache
             // correct, for example through AddDeleteIgnoreFilterAndUpdateDirCache.
-            if (m_hsIgnoreDeletePath.Remove(e.Name))
-                return;
+            lock (m_hsIgnoreDeletePath)
+                if (m_hsIgnoreDeletePath.Remove(e.Name))
+                    return;
 
             /* log */
             logger.Debug("ENQUEUE: <Deleted> " + e.Name);
@@ -500,8 +535,9 @@ namespace Norvinix
             if (FilterNonAccountEvents(e.Name, e.OldName))
                 return;
 
-            if (m_hsIgnoreRenamePath.Remove(e.Name))
-                return;
+            lock (m_hsIgnoreRenamePath)
+                if (m_hsIgnoreRenamePath.Remove(e.Name))
+                    return;
 
             bool isFolder = m_folderWatchers.Contains(sender as FileSystemWatcher);
 
@@ -569,7 +605,7 @@ namespace Norvinix
         {
             // Recursively caches a folder and every folder under it. A folder that cannot be
             // listed is logged and skipped, and a shutdown request stops the walk early.
-            m_cachedDirectories.Add(parentDir);
+            AddCachedDirectory(parentDir);
 
             string[] subDirs = new string[0];
             try {
@@ -583,7 +619,7 @@ namespace Norvinix
                 if (ProcessUtils.IsApplicationShutdownRequested())
                     return;
 
-                m_cachedDirectories.Add(subDir);
+                AddCachedDirectory(subDir);
                 PreCacheDirectories(subDir);
             }
         }

@@ -282,9 +282,9 @@ namespace Norvinix
                         return;
                     }
 
-                    // A change after a pending create with the same item name is dropped, since
-                    // the create covers the content. The match is on name only, not on path.
-                    CreatedEvent parentNew = m_eventQueue.FirstOrDefault(evt => (evt as CreatedEvent)?.ItemName == e.ItemName) as CreatedEvent;
+                    // A change after a pending create of the same path is dropped, since the
+                    // create covers the content.
+                    CreatedEvent parentNew = m_eventQueue.FirstOrDefault(evt => (evt as CreatedEvent)?.Path == e.Path) as CreatedEvent;
 
                     if (parentNew != null)
                     {
@@ -293,9 +293,9 @@ namespace Norvinix
                         return;
                     }
 
-                    // Only the newest change per item name is kept. The older change is removed,
-                    // and the current one is added at the end.
-                    ChangedEvent previousSameFilePath = m_eventQueue.FirstOrDefault(evt => (evt as ChangedEvent)?.ItemName == e.ItemName) as ChangedEvent;
+                    // Only the newest change per path is kept. The older change is removed, and
+                    // the current one is added at the end.
+                    ChangedEvent previousSameFilePath = m_eventQueue.FirstOrDefault(evt => (evt as ChangedEvent)?.Path == e.Path) as ChangedEvent;
 
                     if (previousSameFilePath != null)
                     {
@@ -420,6 +420,9 @@ namespace Norvinix
                         // WaitOne blocks. An enqueue sets it again only when it sees the queue go
                         // from empty to non-empty, and that check runs under the same lock.
                         m_queueLock.Reset();
+                        // The wait then lasts until the signal is set again, so a head event still
+                        // too young when the pause came is not handed out when the wait expires.
+                        waitDelayMS = -1;
                         continue;
                     }
 
@@ -1093,6 +1096,7 @@ namespace Norvinix
                         else if (hndlResult.Status == EventHandlingResultEnum.NonAccountItem)
                         {
                             //dismissing as event handling is not applicable for non account items
+                            SetPrimaryConflicEventExceuted(fileEvent);
                         }
                         else if (hndlResult.Status == EventHandlingResultEnum.Error)
                         {
@@ -1110,6 +1114,7 @@ namespace Norvinix
                             }
 
                             StatusEventHandler.AddRecentAction(fileEvent.IsFolder, fileEvent.EventType.ToString(), errorMsg, "Action failed", "");
+                            SetPrimaryConflicEventExceuted(fileEvent);
                         }
                     }
                     else if (evt.EventType == EEventType.Error)
@@ -1145,7 +1150,8 @@ namespace Norvinix
                 catch (Exception exc)
                 {
                     Logger.Error("Critical file processing error", exc);
-                    
+                    if (evt is FileOrFolderEventBase failedEvent)
+                        SetPrimaryConflicEventExceuted(failedEvent);
 
                     //try to forward to error handling but don't die if failed 
                     try
@@ -1181,7 +1187,7 @@ namespace Norvinix
 
         /// <summary>
         /// Releases a secondary waiting under ExecuteBothEvents. This is called on success and on
-        /// failures that are not retried. IO and Offline retries do not call it, so a waiting
+        /// failures that are not retried, thrown ones included. IO and Offline retries do not call it, so a waiting
         /// secondary keeps waiting until a later attempt finishes.
         /// </summary>
         private void SetPrimaryConflicEventExceuted(FileOrFolderEventBase fileEvent)
@@ -1242,9 +1248,11 @@ namespace Norvinix
                 FileOrFolderEventBase primaryEvt = addedEvent;
 
                 //CreatedEvent is written because of new item, but moved item has also new name, but registers as created
-                var pendingCreations = m_eventQueue.Where(pending => pending is FileOrFolderEventBase && 
-                (pending as FileOrFolderEventBase).EventType == EEventType.Created && 
-                (pending as FileOrFolderEventBase).RelatedItem?.Path == addedEvent.Path).ToList();
+                List<FSEventBase> pendingCreations;
+                lock (m_eventQueue) //lock as the other queue's worker and producers change it meanwhile
+                    pendingCreations = m_eventQueue.Where(pending => pending is FileOrFolderEventBase && 
+                    (pending as FileOrFolderEventBase).EventType == EEventType.Created && 
+                    (pending as FileOrFolderEventBase).RelatedItem?.Path == addedEvent.Path).ToList();
 
                 // A create conflicts only with a pending create whose related item has the same
                 // path.

@@ -69,8 +69,8 @@ namespace Norvinix
         {
             try
             {
-                var md5 = MD5.Create();
-                var sha256 = SHA256.Create();
+                using var md5 = MD5.Create();
+                using var sha256 = SHA256.Create();
                 int numBytesRead = 0;
                 // FileShare.ReadWrite lets the hash be read while another process still has the
                 // file open for writing.
@@ -93,8 +93,6 @@ namespace Norvinix
                 }
                 byte[] md5Hash = md5.Hash;
                 byte[] sha256Hash = sha256.Hash;
-                md5.Dispose();
-                sha256.Dispose();
                 // Treated as a failure like an exception: the caller keeps the item without
                 // hashes.
                 if (md5Hash == null)
@@ -463,9 +461,9 @@ namespace Norvinix
                 }
                 if (newFileOrFolder.IsAccountFolder)
                 {
-                    // The account folder itself is reported as created only when the old state had
-                    // no such account.
-                    if (!accountMap.ContainsKey(accountUid))
+                    // The account folder itself is reported as created only when it is this
+                    // account's and the old state had no such account.
+                    if (!accountMap.ContainsKey(accountUid) && newFileOrFolder.Account.UID == accountUid)
                     {
                         result.CreatedItemEvents.AddLast(newFileOrFolder.ToCreatedEvent());
                     }
@@ -601,6 +599,7 @@ namespace Norvinix
                         createdOrMovedFileList.Remove(createdFileWithSameUID);
                         MovedEvent movedEvent = new MovedEvent(of.ToDeletedEvent(), createdFileWithSameUID.ToCreatedEvent());
                         result.RenamedOrMovedItemEvents.AddLast(movedEvent);
+                        return;
                     }
                     result.DeletedItemEvents.AddLast(of.ToDeletedEvent());
                 });
