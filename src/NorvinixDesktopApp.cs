@@ -437,8 +437,7 @@ namespace Norvinix
                 }
                 LocalConfiguration.Save();
             });
-            // ExitThread ends the message loop; Application.Exit would ask the status window to
-            // close, which it refuses so that it can only hide.
+            // ExitThread ends the message loop.
             RunOnUIThread(() =>
             {
                 m_trayIcon.Visible = false;

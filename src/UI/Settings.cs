@@ -239,9 +239,6 @@ namespace Norvinix.UI
                     }
                     else
                     {
-                        // Set selected path to textbox
-                        m_tbFileStoragePath.Text = selectedPath;
-
                         // Move existing contents if available
                         string sPreviousPath = Norvinix.Util.LocalConfiguration.Settings.LocalStoragePath;
                         // A move is offered only when a different previous folder is configured
@@ -284,6 +281,9 @@ namespace Norvinix.UI
                                 }
                             }
                         }
+
+                        // Set selected path to textbox
+                        m_tbFileStoragePath.Text = selectedPath;
 
                         // Saved whether the user answered Yes or No to moving. With No, earlier
                         // synced content stays in the previous folder.

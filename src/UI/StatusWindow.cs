@@ -244,6 +244,7 @@ namespace Norvinix.UI
             }
             // Clearing the bound list also empties the grid.
             m_eventList.Clear();
+            m_lblNoRecentEvents.Visible = true;
             ToggleOptionsState();
         }
 
@@ -326,9 +327,9 @@ namespace Norvinix.UI
         private void SetWindowLocation()
         {
             // Places the window at the bottom-right of the primary working area. For a 1920x1040
-            // area and a 500x585 window, the result is (1420, 455).
-            int x = Screen.PrimaryScreen.WorkingArea.Width - Width;
-            int y = Screen.PrimaryScreen.WorkingArea.Height - Height;
+            // area at (0, 0) and a 500x585 window, the result is (1420, 455).
+            int x = Screen.PrimaryScreen.WorkingArea.Right - Width;
+            int y = Screen.PrimaryScreen.WorkingArea.Bottom - Height;
             Bounds = new Rectangle(x, y, Width, Height);
         }
 
@@ -646,10 +647,12 @@ namespace Norvinix.UI
             }
         }
 
-        protected override void OnClosing(CancelEventArgs e)
+        protected override void OnFormClosing(FormClosingEventArgs e)
         {
-            // Closing is cancelled and the window is only hidden, so the same instance can be
-            // shown again from the tray.
+            // A user's close is cancelled and the window is only hidden, so the same instance can
+            // be shown again from the tray; an application exit or a system shutdown goes ahead.
+            if (e.CloseReason != CloseReason.UserClosing)
+                return;
             e.Cancel = true;
             Hide();
         }

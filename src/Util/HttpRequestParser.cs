@@ -101,7 +101,7 @@ namespace Norvinix.Util
             {
                 return null;
             }
-            sPathProt.Trim();
+            sPathProt = sPathProt.Trim();
 
             sPathProt = sPathProt.Replace("\r", "");
             sPathProt = sPathProt.Replace("\n", "");
