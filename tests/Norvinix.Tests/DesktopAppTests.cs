@@ -173,6 +173,27 @@ namespace Norvinix.Tests
         }
 
         [Fact]
+        public void Job2c_FailedServerDownloadsAndFolderCreatesLeaveNoTrace()
+        {
+            string documents = Path.Combine("Team", "Documents");
+            var parent = DbAPI.Instance.GetCachedFolder(documents);
+            var executor = new LocalActionExecutor();
+
+            // A file the server no longer holds: the download fails, and its temporary file goes.
+            var gone = new Dto.FileSystemItem("v1", "no-such-file", "gone.txt", parent) { Account = parent.Account };
+            Assert.Equal(EventHandlingResultEnum.Error, executor.OnFileSystemEvent(gone.ToCreatedEvent()).Status);
+            Assert.Equal(EventHandlingResultEnum.Error, executor.OnFileSystemEvent(gone.ToChangedEvent()).Status);
+            Assert.Empty(Directory.GetFiles(m_env.StoragePath(DbAPI.DB_FOLDER_NAME, DbAPI.DOWNLOADS_FOLDER_NAME)));
+
+            // A server folder whose name a local file holds can't be made; it is not recorded.
+            File.WriteAllText(m_env.StoragePath(documents, "Taken"), "a file");
+            var folder = new Dto.FileSystemItem("no-such-folder", "Taken", parent) { Account = parent.Account };
+            Assert.Equal(EventHandlingResultEnum.IOException, executor.OnFileSystemEvent(folder.ToCreatedEvent()).Status);
+            Assert.Null(DbAPI.Instance.GetCachedFolder(Path.Combine(documents, "Taken")));
+            Assert.False(DbAPI.Instance.GetFolderIdByRemoteId(parent.Account.UID, "no-such-folder").HasValue);
+        }
+
+        [Fact]
         public void Job3_LocalCreateRenameDeleteReachMirrorAndDb()
         {
             string folder = Path.Combine("Team", "Documents");
@@ -266,8 +287,14 @@ namespace Norvinix.Tests
         public void Job3f_RemoteFolderDeleteLeavesNoLocalEvent()
         {
             ServeAndDownload("Team/Documents/Gone/h.txt", "Team/Documents/Gone/Deep/i.txt");
+            ServeAndDownload("Team/Documents/Gone/Deep/Deeper/j.txt");
             Directory.Delete(m_env.ServedPath("Team", "Documents", "Gone"), true);
             AssertAppliedWithoutLocalEvent(() => !Directory.Exists(m_env.StoragePath("Team", "Documents", "Gone")));
+
+            // The database rows went with the folder, so no path finds them any more, also below
+            // a subfolder that came in a later poll than the deleted folder.
+            Assert.Null(DbAPI.Instance.GetCachedFolder(Path.Combine("Team", "Documents", "Gone", "Deep")));
+            Assert.Null(DbAPI.Instance.GetCachedFolder(Path.Combine("Team", "Documents", "Gone", "Deep", "Deeper")));
         }
 
         [Fact]
@@ -277,6 +304,26 @@ namespace Norvinix.Tests
             Directory.Move(m_env.ServedPath("Crew"), m_env.ServedPath("Crew2"));
             AssertAppliedWithoutLocalEvent(() => File.Exists(m_env.StoragePath("Crew2", "Documents", "c.txt")));
             Assert.False(Directory.Exists(m_env.StoragePath("Crew")));
+
+            // When the database refuses the new folder name, the folder is moved back under the
+            // name it still has there, and the next poll renames it again.
+            using (var db = new System.Data.SQLite.SQLiteConnection("Data Source=" + m_env.StoragePath(DbAPI.DB_FOLDER_NAME, DbAPI.DB_FILE_NAME)))
+            using (var sql = db.CreateCommand())
+            {
+                db.Open();
+                sql.CommandText = "CREATE TRIGGER RefuseRename BEFORE UPDATE OF localName ON Folders BEGIN SELECT RAISE(ABORT, 'refused'); END;";
+                sql.ExecuteNonQuery();
+                Directory.Move(m_env.ServedPath("Crew2"), m_env.ServedPath("Crew3"));
+                m_env.App.TriggerManualSync();
+                Assert.True(TestEnvironment.WaitUntil(() => m_env.Log.GetEvents().Any(e => e.RenderedMessage.StartsWith("Failed to rename account directory"))));
+                Assert.True(File.Exists(m_env.StoragePath("Crew2", "Documents", "c.txt")));
+                Assert.False(Directory.Exists(m_env.StoragePath("Crew3")));
+                sql.CommandText = "DROP TRIGGER RefuseRename;";
+                sql.ExecuteNonQuery();
+            }
+            m_env.Log.Clear();
+            AssertAppliedWithoutLocalEvent(() => File.Exists(m_env.StoragePath("Crew3", "Documents", "c.txt")));
+            Assert.False(Directory.Exists(m_env.StoragePath("Crew2")));
         }
 
         [Fact]
@@ -315,6 +362,23 @@ namespace Norvinix.Tests
         }
 
         [Fact]
+        public void Job3j_ChangesOfSameNamedFilesInSeveralFoldersAllReachTheMirror()
+        {
+            string documents = Path.Combine("Team", "Documents");
+            ServeAndDownload("Team/Documents/Twin1/t.txt", "Team/Documents/Twin2/t.txt");
+
+            // A new file, then two changed ones, all named t.txt, queued together.
+            File.WriteAllText(m_env.StoragePath(documents, "t.txt"), "new");
+            Thread.Sleep(300);
+            File.AppendAllText(m_env.StoragePath(documents, "Twin1", "t.txt"), ", 1");
+            File.AppendAllText(m_env.StoragePath(documents, "Twin2", "t.txt"), ", 2");
+
+            Assert.True(TestEnvironment.WaitUntil(() => HasContent(Mirror(documents, "t.txt"), "new")
+                && HasContent(Mirror(documents, "Twin1", "t.txt"), "Team/Documents/Twin1/t.txt, 1")
+                && HasContent(Mirror(documents, "Twin2", "t.txt"), "Team/Documents/Twin2/t.txt, 2")));
+        }
+
+        [Fact]
         public void Job4_ConflictIsAnsweredThroughTheDialog()
         {
             // A file made only here must survive the full listing of the next start.
@@ -343,15 +407,20 @@ namespace Norvinix.Tests
         [Fact]
         public void Job5_PauseHoldsServerChangesAndResumeBringsThem()
         {
+            // A local change still younger than the local event delay when the pause comes.
+            File.WriteAllText(m_env.StoragePath("Team", "Documents", "paused.txt"), "local, while paused");
+            Thread.Sleep(300);
             m_env.OnUIThread(m_env.App.UserPauseSynchronization);
             Assert.True(m_env.App.SynchronizationPaused);
             File.WriteAllText(m_env.ServedPath("Team", "Documents", "c.txt"), "while paused");
             m_env.App.TriggerManualSync();
             Thread.Sleep(3000);
             Assert.False(File.Exists(m_env.StoragePath("Team", "Documents", "c.txt")));
+            Assert.False(File.Exists(Mirror("Team", "Documents", "paused.txt")));
 
             m_env.OnUIThread(m_env.App.UserResumeSynchronization);
             Assert.True(TestEnvironment.WaitUntil(() => HasContent(m_env.StoragePath("Team", "Documents", "c.txt"), "while paused")));
+            Assert.True(TestEnvironment.WaitUntil(() => HasContent(Mirror("Team", "Documents", "paused.txt"), "local, while paused")));
         }
 
         [Fact]
