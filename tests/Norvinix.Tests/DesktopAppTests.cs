@@ -144,7 +144,8 @@ namespace Norvinix.Tests
             Assert.True(TestEnvironment.WaitUntil(() => HasContent(m_env.StoragePath("Team", "Documents", "Reports", "r.txt"), "report")));
             Assert.True(HasContent(m_env.StoragePath("Team", "Documents", "a.txt"), "hello"));
             Assert.NotEqual("", LocalConfiguration.Settings.UserAccount.AccessToken);
-            Assert.True(m_env.App.NewVersionAvailable);
+            // The update check runs beside the first sync.
+            Assert.True(TestEnvironment.WaitUntil(() => m_env.App.NewVersionAvailable));
             Assert.True(TestEnvironment.WaitUntil(() => DbAPI.Instance.GetFileId("a.txt", Path.Combine("Team", "Documents")).HasValue));
         }
 
