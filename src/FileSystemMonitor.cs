@@ -1187,8 +1187,8 @@ namespace Norvinix
 
         /// <summary>
         /// Releases a secondary waiting under ExecuteBothEvents. This is called on success and on
-        /// failures that are not retried, thrown ones included. IO and Offline retries do not call it, so a waiting
-        /// secondary keeps waiting until a later attempt finishes.
+        /// failures that are not retried, thrown ones included. IO and Offline retries do not call
+        /// it, so a waiting secondary keeps waiting until a later attempt finishes.
         /// </summary>
         private void SetPrimaryConflicEventExceuted(FileOrFolderEventBase fileEvent)
         {
