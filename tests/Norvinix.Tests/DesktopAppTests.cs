@@ -141,8 +141,9 @@ namespace Norvinix.Tests
         [Fact]
         public void Job1_StartSignsInAndDownloadsTheServedTree()
         {
-            Assert.True(TestEnvironment.WaitUntil(() => HasContent(m_env.StoragePath("Team", "Documents", "Reports", "r.txt"), "report")));
-            Assert.True(HasContent(m_env.StoragePath("Team", "Documents", "a.txt"), "hello"));
+            // r.txt may be downloaded before a.txt.
+            Assert.True(TestEnvironment.WaitUntil(() => HasContent(m_env.StoragePath("Team", "Documents", "Reports", "r.txt"), "report")
+                && HasContent(m_env.StoragePath("Team", "Documents", "a.txt"), "hello")));
             Assert.NotEqual("", LocalConfiguration.Settings.UserAccount.AccessToken);
             // The update check runs beside the first sync.
             Assert.True(TestEnvironment.WaitUntil(() => m_env.App.NewVersionAvailable));
