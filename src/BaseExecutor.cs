@@ -20,11 +20,11 @@ namespace Norvinix
         private string m_lastIOExceptionPath;
         protected abstract ILog Logger { get; }
 
-        protected HashStreamWrapper OpenFileForCopy_absolute(string absolutePathPath)
+        protected HashStreamWrapper OpenFileForCopy_absolute(string absolutePath)
         {
             try
             {
-                return new HashStreamWrapper(new FileStream(absolutePathPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+                return new HashStreamWrapper(new FileStream(absolutePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
             }
             catch (Exception ex)
             {
@@ -37,7 +37,7 @@ namespace Norvinix
         /// Returns null instead of throwing on IOException; bFnf tells a missing file or folder
         /// apart from other I/O failures such as a sharing violation. Any other exception is rethrown.
         /// </summary>
-        protected HashStreamWrapper TryOpenFileForCopy_absolute(string absolutePathPath, out bool bFnf, out string msg)
+        protected HashStreamWrapper TryOpenFileForCopy_absolute(string absolutePath, out bool bFnf, out string msg)
         {
             bFnf = false;
             msg = null;
@@ -46,16 +46,16 @@ namespace Norvinix
             {
                 // FileShare.ReadWrite lets the file be read while another program still has it
                 // open for writing.
-                return new HashStreamWrapper(new FileStream(absolutePathPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+                return new HashStreamWrapper(new FileStream(absolutePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
             }
             catch (IOException ioex)
             {
                 bFnf = ioex is FileNotFoundException || ioex is DirectoryNotFoundException;
                 msg = ioex.Message;
 
-                if (m_lastIOExceptionPath != absolutePathPath)
+                if (m_lastIOExceptionPath != absolutePath)
                 {
-                    m_lastIOExceptionPath = absolutePathPath;
+                    m_lastIOExceptionPath = absolutePath;
                     Logger.Error("Error opening file for copy", ioex);
                 }
             }

@@ -51,11 +51,11 @@ namespace Norvinix
             return this.OpenFileForRead_absolute(absFilePath);
         }
 
-        private HashStreamWrapper OpenFileForRead_absolute(string absolutePathPath)
+        private HashStreamWrapper OpenFileForRead_absolute(string absolutePath)
         {
             try
             {
-                FileStream fileStream = new FileStream(absolutePathPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                FileStream fileStream = new FileStream(absolutePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 return new HashStreamWrapper(fileStream);
             }
             catch (System.Exception ex)
@@ -66,11 +66,11 @@ namespace Norvinix
             return null;
         }
 
-        private HashStreamWrapper OpenFileForWrite_absolute(string absolutePathPath)
+        private HashStreamWrapper OpenFileForWrite_absolute(string absolutePath)
         {
             try
             {
-                FileStream fileStream = new FileStream(absolutePathPath, FileMode.Open, FileAccess.Write, FileShare.Read);
+                FileStream fileStream = new FileStream(absolutePath, FileMode.Open, FileAccess.Write, FileShare.Read);
                 return new HashStreamWrapper(fileStream);
             }
             catch (System.Exception ex)
@@ -81,11 +81,11 @@ namespace Norvinix
             return null;
         }
 
-        private HashStreamWrapper CreateFileForReadWrite_absolute(string absolutePathPath)
+        private HashStreamWrapper CreateFileForReadWrite_absolute(string absolutePath)
         {
             try
             {
-                FileStream fileStream = new FileStream(absolutePathPath, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None);
+                FileStream fileStream = new FileStream(absolutePath, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None);
                 return new HashStreamWrapper(fileStream);
             }
             catch (System.Exception ex)
