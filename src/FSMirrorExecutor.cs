@@ -152,19 +152,19 @@ namespace Norvinix
         /// Paths are relative to the mirror root; a move or rename fails if the target already
         /// exists.
         /// </summary>
-        public EventHandlingResult ExecuteMovedOrRenamedEvent(bool bIsFolder, string oldName, string newName)
+        public EventHandlingResult ExecuteMovedOrRenamedEvent(bool bIsFolder, string oldRelativePath, string newRelativePath)
         {
             try
             {
-                string sOldPath = Path.Combine(m_sRootPath, oldName);
-                string sNewPath = Path.Combine(m_sRootPath, newName);
+                string sOldPath = Path.Combine(m_sRootPath, oldRelativePath);
+                string sNewPath = Path.Combine(m_sRootPath, newRelativePath);
                 Directory.CreateDirectory(Path.GetDirectoryName(sNewPath));
 
                 // The mirror holds only what local events made, so a downloaded item it lacks is
                 // taken from the storage folder at its new path.
                 if (!File.Exists(sOldPath) && !Directory.Exists(sOldPath))
                 {
-                    CopyFromStorage(bIsFolder, Path.Combine(LocalConfiguration.Settings.LocalStoragePath, newName), sNewPath);
+                    CopyFromStorage(bIsFolder, Path.Combine(LocalConfiguration.Settings.LocalStoragePath, newRelativePath), sNewPath);
                 }
                 else if (bIsFolder)
                 {                   
