@@ -389,7 +389,7 @@ namespace Norvinix
 
                     if (conflictResolutionOption == EConflictResolutionOption.KeepBothModificationSeparate)
                     {
-                        FileSystemItem origRemoteName = evt.RelatedItem;
+                        FileSystemItem origRemoteItem = evt.RelatedItem;
                         long fileModTimestamp = lastModifiedTS ?? 0;
 
                         string newName;
@@ -434,13 +434,13 @@ namespace Norvinix
 
                         FileSystemItem conflictFile = new FileSystemItem(true, evt.ParentPath, newName, evt.RelatedItem.Parent);
                         conflictFile.SyncDisabled = true;
-                        conflictFile.RemoteId = origRemoteName.RemoteId;
-                        conflictFile.RemoteName = origRemoteName.RemoteName;
-                        conflictFile.RemoteVersion = origRemoteName.RemoteVersion;
+                        conflictFile.RemoteId = origRemoteItem.RemoteId;
+                        conflictFile.RemoteName = origRemoteItem.RemoteName;
+                        conflictFile.RemoteVersion = origRemoteItem.RemoteVersion;
                         conflictFile.SHA256 = sha256;
                         conflictFile.MD5 = md5;
                         conflictFile.LastModifiedTSUnix = lastModifiedTS;
-                        conflictFile.Account = origRemoteName.Account;
+                        conflictFile.Account = origRemoteItem.Account;
                         DbAPI.Instance.AddFile(conflictFile);
                     }
                     else
