@@ -47,7 +47,6 @@ namespace Norvinix
             HashStreamWrapper hswFileStream = null;
             string absolutePath = null;
             
-            string sFilename = evt.ItemName;
             string sParentPath = evt.ParentPath;
 
             // Every event needs its current parent folder in the database; without it nothing can
@@ -61,7 +60,6 @@ namespace Norvinix
             }
 
             string norvinixParentUID = dbNewParentFolder.Account.UID;
-            string norvinixParentId = dbNewParentFolder.RemoteId;
 
             FileSystemItem oldParentFolder = null; 
 
