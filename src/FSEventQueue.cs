@@ -764,7 +764,7 @@ namespace Norvinix
 
                                 var parentRef = new FileSystemItem(false, fileEvent.Path, fileEvent.ItemName, null);
 
-                                FileSystemScanner.GetNorviNixems(extraSubfolderOrFiles, rootPath, Path.Combine(rootPath, fileEvent.Path), parentRef);
+                                FileSystemScanner.GetFileSystemItems(extraSubfolderOrFiles, rootPath, Path.Combine(rootPath, fileEvent.Path), parentRef);
 
                                 if (extraSubfolderOrFiles.Count > 0)
                                 {

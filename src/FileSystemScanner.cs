@@ -23,7 +23,7 @@ namespace Norvinix
         /// contents, and within one directory the files come before the subfolders. Paths are
         /// stored relative to monitoredPath, so "C:\Sync" with "C:\Sync\A\b.txt" gives "A\b.txt".
         /// </summary>
-        public static void GetNorviNixems(LinkedList<FileSystemItem> folderContents, string monitoredPath, string absolutePath, FileSystemItem parent)
+        public static void GetFileSystemItems(LinkedList<FileSystemItem> folderContents, string monitoredPath, string absolutePath, FileSystemItem parent)
         {
             // Checked on entry and before each subfolder, so a shutdown leaves a partial tree
             // rather than finishing the scan.
@@ -56,7 +56,7 @@ namespace Norvinix
                     var folder = new FileSystemItem(false, Path.GetRelativePath(monitoredPath, folderPath), folderName, parent);
                     // Recursively process  - subfolders
                     folderContents.AddLast(folder);
-                    GetNorviNixems(folderContents, monitoredPath, folderPath, folder);
+                    GetFileSystemItems(folderContents, monitoredPath, folderPath, folder);
                 }
             }
         }
@@ -129,7 +129,7 @@ namespace Norvinix
             result.AddLast(rootFolder);
             // The whole tree is listed before any hashing, so a shutdown during hashing still
             // returns every item, with later files left unhashed.
-            GetNorviNixems(result, sLocalMonitoredFolderPath, sLocalMonitoredFolderPath, rootFolder);
+            GetFileSystemItems(result, sLocalMonitoredFolderPath, sLocalMonitoredFolderPath, rootFolder);
             for (LinkedListNode<FileSystemItem> node = result.First; node != null; node = node.Next)
             {
                 if (ProcessUtils.IsApplicationShutdownRequested())
