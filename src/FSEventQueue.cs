@@ -380,7 +380,7 @@ namespace Norvinix
 
             while (llNode != null)
             {
-                var llNode2 = llNode.Next;
+                var nextNode = llNode.Next;
                 var evt = llNode.Value;
                 if (itemsToRemoveUpdated.Contains(evt))
                 {
@@ -389,7 +389,7 @@ namespace Norvinix
                     // more than one node.
                     itemsToRemoveUpdated.Remove(evt);
                 }
-                llNode = llNode2;
+                llNode = nextNode;
             }
         }
 
@@ -775,18 +775,18 @@ namespace Norvinix
                                         // Walking from the last item with AddFirst keeps the scan
                                         // order at the head of the queue. For example, scanned A,
                                         // B, C becomes A, B, C, then the old queue.
-                                        var llNode1 = extraSubfolderOrFiles.Last;
+                                        var node = extraSubfolderOrFiles.Last;
 
-                                        while (llNode1 != null)
+                                        while (node != null)
                                         {
-                                            CreatedEvent newEvt = llNode1.Value.ToCreatedEvent();
+                                            CreatedEvent newEvt = node.Value.ToCreatedEvent();
                                             // The folder's timestamp is copied, so these creates
                                             // are already past the minimum age.
                                             newEvt.Timestamp = fileEvent.Timestamp;
 
                                             m_eventQueue.AddFirst(newEvt);
 
-                                            llNode1 = llNode1.Previous;
+                                            node = node.Previous;
                                         }
                                     }
 
