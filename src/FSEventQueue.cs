@@ -998,7 +998,7 @@ namespace Norvinix
                                 StatusEventHandler?.AddRecentAction(fileEvent.IsFolder, fileEvent.EventType.ToString(), fileEvent.ItemName, fileEvent.Path, oldFilePath);
                             }
 
-                            SetPrimaryConflicEventExceuted(fileEvent);
+                            SetPrimaryConflictEventExecuted(fileEvent);
                             continue;
                         }
 
@@ -1075,7 +1075,7 @@ namespace Norvinix
 
                             StatusEventHandler.AddRecentAction(fileEvent.IsFolder, fileEvent.EventType.ToString(), errorMsg, "Action failed", "");
                             StatusEventHandler.ShowTrayNotification("File/folder operation failed because of permissions", System.Windows.Forms.ToolTipIcon.Error);
-                            SetPrimaryConflicEventExceuted(fileEvent);
+                            SetPrimaryConflictEventExecuted(fileEvent);
                         }
                         else if (hndlResult.Status == EventHandlingResultEnum.ConsistencyError)
                         {
@@ -1083,7 +1083,7 @@ namespace Norvinix
                                 "Attempted to perform operation for an unknown file/folder", "Action failed", "");
 
                             StatusEventHandler.ShowTrayNotification("Attempted to perform operation for an unknown file/folder", System.Windows.Forms.ToolTipIcon.Warning);
-                            SetPrimaryConflicEventExceuted(fileEvent);
+                            SetPrimaryConflictEventExecuted(fileEvent);
                         }
                         else if (hndlResult.Status == EventHandlingResultEnum.NotFoundException)
                         {
@@ -1091,12 +1091,12 @@ namespace Norvinix
                                 "Target file/folder not found", "Action failed", "");
 
                             StatusEventHandler.ShowTrayNotification("Missing target file or folder", System.Windows.Forms.ToolTipIcon.Warning);
-                            SetPrimaryConflicEventExceuted(fileEvent);
+                            SetPrimaryConflictEventExecuted(fileEvent);
                         }
                         else if (hndlResult.Status == EventHandlingResultEnum.NonAccountItem)
                         {
                             //dismissing as event handling is not applicable for non account items
-                            SetPrimaryConflicEventExceuted(fileEvent);
+                            SetPrimaryConflictEventExecuted(fileEvent);
                         }
                         else if (hndlResult.Status == EventHandlingResultEnum.Error)
                         {
@@ -1114,7 +1114,7 @@ namespace Norvinix
                             }
 
                             StatusEventHandler.AddRecentAction(fileEvent.IsFolder, fileEvent.EventType.ToString(), errorMsg, "Action failed", "");
-                            SetPrimaryConflicEventExceuted(fileEvent);
+                            SetPrimaryConflictEventExecuted(fileEvent);
                         }
                     }
                     else if (evt.EventType == EEventType.Error)
@@ -1151,7 +1151,7 @@ namespace Norvinix
                 {
                     Logger.Error("Critical file processing error", exc);
                     if (evt is FileOrFolderEventBase failedEvent)
-                        SetPrimaryConflicEventExceuted(failedEvent);
+                        SetPrimaryConflictEventExecuted(failedEvent);
 
                     //try to forward to error handling but don't die if failed 
                     try
@@ -1190,7 +1190,7 @@ namespace Norvinix
         /// failures that are not retried, thrown ones included. IO and Offline retries do not call
         /// it, so a waiting secondary keeps waiting until a later attempt finishes.
         /// </summary>
-        private void SetPrimaryConflicEventExceuted(FileOrFolderEventBase fileEvent)
+        private void SetPrimaryConflictEventExecuted(FileOrFolderEventBase fileEvent)
         {
             if (fileEvent.ConflictDetected != null)
             {
