@@ -524,9 +524,7 @@ namespace Norvinix
                         // file becomes a single change to the created path.
                         if(!e.IsFolder && relatedOperations.Count == 1 && relatedOperations[0] is RenamedOrMovedEvent rename)
                         {
-                            var  originalRenamedEvt = rename;
-
-                            var fileCreation = m_eventQueue.FirstOrDefault(evt => (evt as CreatedEvent)?.Path == originalRenamedEvt.OldPath) as CreatedEvent;
+                            var fileCreation = m_eventQueue.FirstOrDefault(evt => (evt as CreatedEvent)?.Path == rename.OldPath) as CreatedEvent;
 
                             if (fileCreation != null)
                             {
@@ -944,7 +942,7 @@ namespace Norvinix
 
                             FileSystemItem cachedSrcFolder = DbAPI.Instance.GetCachedFolder(((MovedEvent)fileEvent).OldParentPath);
 
-                            FileSystemItem cachedDstFolder = DbAPI.Instance.GetCachedFolder(((MovedEvent)fileEvent).ParentPath);
+                            FileSystemItem cachedDstFolder = DbAPI.Instance.GetCachedFolder(fileEvent.ParentPath);
 
                             // A cross-account move is detected only when both parent folders are
                             // cached and belong to different accounts. In every other case the
@@ -1251,7 +1249,7 @@ namespace Norvinix
                 List<FSEventBase> pendingCreations;
                 lock (m_eventQueue) //lock as the other queue's worker and producers change it meanwhile
                     pendingCreations = m_eventQueue.Where(pending => pending is FileOrFolderEventBase && 
-                    (pending as FileOrFolderEventBase).EventType == EEventType.Created && 
+                    pending.EventType == EEventType.Created && 
                     (pending as FileOrFolderEventBase).RelatedItem?.Path == addedEvent.Path).ToList();
 
                 // A create conflicts only with a pending create whose related item has the same
@@ -1268,8 +1266,7 @@ namespace Norvinix
             }
             else
             {
-                FileOrFolderEventBase addedIEvent = addedEvent;
-                String remoteId = addedIEvent.RelatedItem?.RemoteId ?? "";
+                String remoteId = addedEvent.RelatedItem?.RemoteId ?? "";
                 // Events without a remote id are never checked for conflicts.
                 if (remoteId.Length == 0) return;
 
@@ -1289,9 +1286,9 @@ namespace Norvinix
 
                     // The newly added event becomes the primary. Its queue's worker decides the
                     // resolution, and the worker holding the older event waits for it.
-                    ConflictInfo cInfo = new ConflictInfo(addedIEvent, conflictEvt);
+                    ConflictInfo cInfo = new ConflictInfo(addedEvent, conflictEvt);
 
-                    FileOrFolderEventBase primaryEvt = addedIEvent;
+                    FileOrFolderEventBase primaryEvt = addedEvent;
 
                     primaryEvt.ConflictDetected = conflictEvt.ConflictDetected = cInfo;
                 }
