@@ -401,7 +401,7 @@ namespace Norvinix
         public FSEventBase DequeueEventBlocking(long minAgeMS)
         {
             FSEventBase ret = null;
-            long waitDelayMS = -1;
+            long waitDelayMS = Timeout.Infinite;
 
             //continue until we find a file/folder event which has aged - sleep if needed
             while (m_queueLock.WaitOne((int)waitDelayMS, false))
@@ -422,14 +422,14 @@ namespace Norvinix
                         m_queueLock.Reset();
                         // The wait then lasts until the signal is set again, so a head event still
                         // too young when the pause came is not handed out when the wait expires.
-                        waitDelayMS = -1;
+                        waitDelayMS = Timeout.Infinite;
                         continue;
                     }
 
                     ret = m_eventQueue.First.Value;
                     if (ret == null)
                     {
-                        waitDelayMS = -1;
+                        waitDelayMS = Timeout.Infinite;
                         continue;
                     }
                     // ExitEvent is the shutdown sentinel from AbortEventProcessing. Returning null
