@@ -97,14 +97,12 @@ namespace Norvinix
                 // hashes.
                 if (md5Hash == null)
                 {
-                    string msgMd5 = sFilePath + " file MD5 hash unavailable";
-                    logger.Info(msgMd5);
+                    logger.Info(sFilePath + " file MD5 hash unavailable");
                     return NO_HASH;
                 }
                 if (sha256Hash == null)
                 {
-                    string msgSha256 = sFilePath + " file SHA256 hash unavailable";
-                    logger.Info(msgSha256);
+                    logger.Info(sFilePath + " file SHA256 hash unavailable");
                     return NO_HASH;
                 }
                 return new string[] { NameUtils.ByteArrayToString(md5Hash), NameUtils.ByteArrayToString(sha256Hash) };
