@@ -219,8 +219,8 @@ namespace Norvinix.UI
                     selectedPath = Path.GetFullPath(selectedPath);
                     if (!Directory.Exists(selectedPath))
                     {
-                        DialogResult dresx = MessageBox.Show("Create directory?", "Selected directory does not exist", MessageBoxButtons.OKCancel);
-                        if (dresx != DialogResult.OK)
+                        DialogResult dresCreate = MessageBox.Show("Create directory?", "Selected directory does not exist", MessageBoxButtons.OKCancel);
+                        if (dresCreate != DialogResult.OK)
                         {
                             continue;
                         }
@@ -247,13 +247,13 @@ namespace Norvinix.UI
                             sPreviousPath != selectedPath &&
                             DbAPI.CheckDBFileExists(sPreviousPath))
                         {
-                            DialogResult dres3 = MessageBox.Show("Move existing files to new directory", "Move existing files?", MessageBoxButtons.YesNoCancel);
+                            DialogResult dresMove = MessageBox.Show("Move existing files to new directory", "Move existing files?", MessageBoxButtons.YesNoCancel);
 
-                            if (dres3 == DialogResult.Cancel)
+                            if (dresMove == DialogResult.Cancel)
                             {
                                 continue;
                             }
-                            else if (dres3 == DialogResult.Yes)
+                            else if (dresMove == DialogResult.Yes)
                             {
                                 // Only MOVE_ABORTED stops the switch. MOVE_COPY_COMPLETE and any
                                 // other result both go on to save the new path.
