@@ -206,11 +206,10 @@ namespace Norvinix.UI
             }
             fd.SelectedPath = currentPath;
 
-            DialogResult dres = DialogResult.None;
             // The browser reopens until an empty folder is accepted or the user cancels it.
             // Declining to create a folder, or Cancel on the move prompt, goes round again without
             // saving anything.
-            while ((dres = fd.ShowDialog()) == DialogResult.OK)
+            while (fd.ShowDialog() == DialogResult.OK)
             {
                 string selectedPath = fd.SelectedPath;
                 if (selectedPath != "")
