@@ -299,10 +299,10 @@ namespace Norvinix.UI
         {
             const bool bNEEDS_CHANGE = true;
             bool bMadeChanges = false;
-            bool bHasStoragePath = Norvinix.Util.LocalConfiguration.Settings.LocalStoragePath.Length == 0;
+            bool bNoStoragePath = Norvinix.Util.LocalConfiguration.Settings.LocalStoragePath.Length == 0;
 
             // Done is refused while no storage path is saved in the configuration.
-            if (bHasStoragePath)
+            if (bNoStoragePath)
             {
                 MessageBox.Show("Please configure storage location first", "Local path missing");
                 return;
