@@ -175,11 +175,11 @@ namespace Norvinix.UI
         /// </summary>
         public void MoveToScreenCenter()
         {
-            Rectangle desiredWindow = Screen.FromControl(this).WorkingArea;
+            Rectangle workingArea = Screen.FromControl(this).WorkingArea;
             Location = new Point()
             {
-                X = Math.Max(desiredWindow.X, desiredWindow.X + (desiredWindow.Width - Width) / 2),
-                Y = Math.Max(desiredWindow.Y, desiredWindow.Y + (desiredWindow.Height - Height) / 2)
+                X = Math.Max(workingArea.X, workingArea.X + (workingArea.Width - Width) / 2),
+                Y = Math.Max(workingArea.Y, workingArea.Y + (workingArea.Height - Height) / 2)
             };
         }
 
