@@ -302,13 +302,13 @@ namespace Norvinix.UI
             // keep the process alive.
             if (m_refreshThread == null)
             {
-                m_refreshThread = new Thread(RefershGridView);
+                m_refreshThread = new Thread(RefreshGridView);
                 m_refreshThread.IsBackground = true;
                 m_refreshThread.Start();
             }
         }
 
-        private void RefershGridView()
+        private void RefreshGridView()
         {
             try
             {
