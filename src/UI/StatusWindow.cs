@@ -209,8 +209,8 @@ namespace Norvinix.UI
             m_contextMenu.Items.Add(m_configureMenuItem);
 
             var exitIcon = Norvinix.Properties.Resources.ResourceManager.GetObject("ExitV3") as Image;
-            var m_exitMenuItem = new ToolStripMenuItem("Exit", exitIcon, new EventHandler(OnCtxExit_Clicked));
-            m_contextMenu.Items.Add(m_exitMenuItem);
+            var exitMenuItem = new ToolStripMenuItem("Exit", exitIcon, new EventHandler(OnCtxExit_Clicked));
+            m_contextMenu.Items.Add(exitMenuItem);
 
             var logoutIcon = Norvinix.Properties.Resources.ResourceManager.GetObject("LogoutV3") as Image;
             m_logoutMenuItem = new ToolStripMenuItem("Logout", logoutIcon, new EventHandler(OnCtxLogout_Clicked));
