@@ -429,7 +429,7 @@ namespace Norvinix.UI
             }
         }
 
-        private delegate void InvokeAction(bool isFile, string type, string name, string newpath, string oldPath);
+        private delegate void InvokeAction(bool isFolder, string type, string name, string newpath, string oldPath);
         public void AddRecentAction(bool isFolder, string type, string name, string newpath, string oldpath)
         {
             var image = GetRecentEventIcon(isFolder, name);
