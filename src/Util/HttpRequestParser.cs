@@ -11,7 +11,7 @@ namespace Norvinix.Util
     {
         public HttpRequestParser(string sMsg)
         {
-            m_sMgs = sMsg;
+            m_sMsg = sMsg;
         }
 
         /// <summary>
@@ -22,7 +22,7 @@ namespace Norvinix.Util
         {
             // Only patterns starting with \G stay anchored at the cursor; without it a match
             // further on would be taken and the skipped text lost.
-            Match match = regex.Match(m_sMgs, m_nPos);
+            Match match = regex.Match(m_sMsg, m_nPos);
             string sRes = null;
 
             if (match.Success)
@@ -61,7 +61,7 @@ namespace Norvinix.Util
         /// </summary>
         public Boolean SkipString(Regex regex)
         {
-            Match match = regex.Match(m_sMgs, m_nPos);
+            Match match = regex.Match(m_sMsg, m_nPos);
             Boolean bSuccess = match.Success;
 
             if (bSuccess)
@@ -128,7 +128,7 @@ namespace Norvinix.Util
             return sReqPath;
         }
 
-        private string m_sMgs;
+        private string m_sMsg;
         private int m_nPos;
 
         static readonly Regex RGX_TOKEN = new Regex(@"\G" + PATTERN_TOKEN);
