@@ -45,7 +45,7 @@ namespace Norvinix.Util
 
             HttpListener listener = null;
             Task<HttpListenerContext> listenerTask = null;
-            Exception unlockException = null;
+            Exception listenerException = null;
 
             try
             {
@@ -61,13 +61,13 @@ namespace Norvinix.Util
             }
             catch (Exception e)
             {
-                unlockException = e;
+                listenerException = e;
                 listener = null;
             }
 
             if (listener == null || listenerTask == null)
             {
-                logger.Error("Failed to find available local port for listening", unlockException);
+                logger.Error("Failed to find available local port for listening", listenerException);
                 return false;
             }
 
