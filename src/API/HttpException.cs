@@ -16,8 +16,4 @@ namespace Norvinix.API
         {
         }
     }
-
-    internal partial class APIClient
-    {
-    }
 }
