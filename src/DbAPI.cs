@@ -708,10 +708,10 @@ namespace Norvinix
                 new object[] { syncDisabled ? 1 : 0, remoteId }) == 1;
         }
 
-        public bool UpdateFileHash(long itemId, string ms5Hash, string sha256, long lastModifiedTS)
+        public bool UpdateFileHash(long itemId, string md5Hash, string sha256, long lastModifiedTS)
         {
             return ExecuteNonQuery("UPDATE Files SET md5=?, sha256=?, lastModified=? WHERE id=?;",
-                new object[] { ms5Hash, sha256, lastModifiedTS, itemId }) == 1;
+                new object[] { md5Hash, sha256, lastModifiedTS, itemId }) == 1;
         }
 
         public bool UpdateFileRemoteId(long itemId, string remoteId, string remoteName)
@@ -720,10 +720,10 @@ namespace Norvinix
                 new object[] { remoteId, remoteName, itemId }) == 1;
         }
 
-        public bool UpdateFileHash(string remoteId, string ms5Hash, string sha256, long lastModifiedTS)
+        public bool UpdateFileHash(string remoteId, string md5Hash, string sha256, long lastModifiedTS)
         {
             return ExecuteNonQuery("UPDATE Files SET md5=?, sha256=?, lastModified=? WHERE remoteId=?;",
-                new object[] { ms5Hash, sha256, lastModifiedTS, remoteId }) == 1;
+                new object[] { md5Hash, sha256, lastModifiedTS, remoteId }) == 1;
         }
 
         public bool UpdateFileSyncFlag(string remoteId, bool syncDisabled)
