@@ -755,14 +755,14 @@ namespace Norvinix
         {
             // Lookup is case-insensitive on the cached relative path. Folders that are not yet
             // cached resolve to null.
-            var norviNixem = GetCachedFolder(relativePath);
-            if (norviNixem == null)
+            var folderItem = GetCachedFolder(relativePath);
+            if (folderItem == null)
             {
                 logger.Error("Failed to find folder for '" + relativePath + "'");
                 return null;
             }
 
-            return norviNixem.Id;
+            return folderItem.Id;
         }
 
         public long? GetFolderId(long? parentId, string folderName)
@@ -1291,23 +1291,23 @@ namespace Norvinix
                         return null;
                     }
 
-                    FileSystemItem norviNixem = FolderRowToFSItem(folderReader);
+                    FileSystemItem folderItem = FolderRowToFSItem(folderReader);
                     if (rootId.HasValue)
                     {
                         // Any folder directly under the root counts as an account folder. Its
                         // Account is assumed to be set, so a root-level row with no account would
                         // throw here.
-                        if (norviNixem.StoredParentId == rootId)
+                        if (folderItem.StoredParentId == rootId)
                         {
-                            norviNixem.IsAccountFolder = true;
-                            FileSystemMonitor.Instance.AddAccountFolder(norviNixem.Account!.FolderName);
+                            folderItem.IsAccountFolder = true;
+                            FileSystemMonitor.Instance.AddAccountFolder(folderItem.Account!.FolderName);
                         }
                     }
-                    folderMap.Add(norviNixem.Id, norviNixem);
+                    folderMap.Add(folderItem.Id, folderItem);
 
-                    if (norviNixem.Id == rootId)
+                    if (folderItem.Id == rootId)
                     {
-                        state.SharedRootFolder = norviNixem;
+                        state.SharedRootFolder = folderItem;
                         // The root goes into the cache only on the initializing call. Later
                         // per-account calls reuse the cached instance through
                         // GetCachedFolderByLocalId.
@@ -1315,7 +1315,7 @@ namespace Norvinix
                         {
                             lock (m_folderCache)
                             {
-                                m_folderCache.Add(norviNixem);
+                                m_folderCache.Add(folderItem);
                             }
                         }
                     }
@@ -1323,7 +1323,7 @@ namespace Norvinix
                     {
                         // Every non-root folder must have an account, or the dereference here
                         // throws.
-                        state.GetAccountItems(norviNixem.Account!.UID).AddLast(norviNixem);
+                        state.GetAccountItems(folderItem.Account!.UID).AddLast(folderItem);
                     }
                 }
             }
@@ -1340,17 +1340,17 @@ namespace Norvinix
                     {
                         return null;
                     }
-                    var norviNixem = folderNode.Value;
-                    if (norviNixem.StoredParentId != null)
+                    var folderItem = folderNode.Value;
+                    if (folderItem.StoredParentId != null)
                     {
-                        norviNixem.Parent = folderMap[norviNixem.StoredParentId.Value];
+                        folderItem.Parent = folderMap[folderItem.StoredParentId.Value];
                     }
 
                     if (bInitFolderCache)
                     {
                         lock (m_folderCache)
                         {
-                            m_folderCache.Add(norviNixem);
+                            m_folderCache.Add(folderItem);
                         }
                     }
                 }

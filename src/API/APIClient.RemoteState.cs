@@ -116,8 +116,8 @@ namespace Norvinix.API
                                 // of a null id.
                                 if (CheckPermission_CanDownload(accountUid, "shared file", (string)file.uid ?? "no uid"))
                                 {
-                                    FileSystemItem addedNorviNixem = ToFile(file, accountFolder, deletedFoldersStore);
-                                    AccountSyncLog.FullSyncResult.AddLast(addedNorviNixem);
+                                    FileSystemItem addedItem = ToFile(file, accountFolder, deletedFoldersStore);
+                                    AccountSyncLog.FullSyncResult.AddLast(addedItem);
                                 }
                             }
                             // Clearing the set means the folder pass starts without anything the
@@ -131,13 +131,13 @@ namespace Norvinix.API
 
                                 if (CheckPermission_CanDownload(accountUid, "shared folder", (string)folder.uid ?? "no uid"))
                                 {
-                                    FileSystemItem addedNorviNixem = ToFolder(folder, accountFolder, deletedFoldersStore);
-                                    AccountSyncLog.FullSyncResult.AddLast(addedNorviNixem);
+                                    FileSystemItem addedItem = ToFolder(folder, accountFolder, deletedFoldersStore);
+                                    AccountSyncLog.FullSyncResult.AddLast(addedItem);
 
                                     // Each permitted shared folder is expanded into the same
                                     // result list right after its own entry, so parents come
                                     // before their contents.
-                                    GetFolderContents(AccountSyncLog.FullSyncResult, addedNorviNixem);
+                                    GetFolderContents(AccountSyncLog.FullSyncResult, addedItem);
                                 }
                             }
                         }
