@@ -12,13 +12,13 @@ namespace Norvinix.API;
 partial class APIClient {
     private void GetAccountContentsUsingFolderAPI(string accountUid, FileSystemItem accountRootFolder,
 		 AuditLogResult auditLogResult) {
-    	dynamic caccountContents = JsonConvert.DeserializeObject(SendGET_string("accounts/" + accountUid + "/folders"));
+    	dynamic accountContents = JsonConvert.DeserializeObject(SendGET_string("accounts/" + accountUid + "/folders"));
     	// A null parse result means no folders, and auditLogResult is left untouched.
-    	if (caccountContents == null) {
+    	if (accountContents == null) {
     		return;
     	}
     	HashSet<string> uids = new HashSet<string>();
-    	foreach (var folderOrSection in caccountContents) {
+    	foreach (var folderOrSection in accountContents) {
     		// Checked before each entry, so the throw leaves any folders already added in
     		// FullSyncResult.
     		if (ProcessUtils.IsApplicationShutdownRequested()) {

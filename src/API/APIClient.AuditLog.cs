@@ -57,10 +57,10 @@ namespace Norvinix.API
                     throw new Exception("Application termiantion requested, aborting operation");
                 }
 
-                string medataKeyUID = logEntry.requestKey ?? "";
+                string eventRequestKey = logEntry.requestKey ?? "";
                 // Changes made by this client, and everything after a failure, are only marked as
                 // processed so they are not fetched again.
-                if (userRequestKey == medataKeyUID || response.FullSyncRequired)
+                if (userRequestKey == eventRequestKey || response.FullSyncRequired)
                 {
                     StoreLastProcessedEventTS(response, logEntry);
                     continue;

@@ -9,7 +9,7 @@ namespace Norvinix.Dto
     class ConflictInfo
     {
         ManualResetEvent m_evConflictResolved = new ManualResetEvent(false);
-        ManualResetEvent m_evPrimaryEventExceuted = new ManualResetEvent(false);
+        ManualResetEvent m_evPrimaryEventExecuted = new ManualResetEvent(false);
 
         public ConflictInfo(FileOrFolderEventBase primary, FileOrFolderEventBase conflicting )
         {
@@ -23,6 +23,6 @@ namespace Norvinix.Dto
 
         public ManualResetEvent ConflictResolvedEvt => m_evConflictResolved;
 
-        public ManualResetEvent PrimaryEventExecutedEvt => m_evPrimaryEventExceuted;
+        public ManualResetEvent PrimaryEventExecutedEvt => m_evPrimaryEventExecuted;
     }
 }
