@@ -53,10 +53,10 @@ namespace Norvinix.API {
 			var fileInfo = new FileSystemItem((string?)file.versionUid ?? "", uid ?? "", name, parent);
 			fileInfo.Account = parent.Account;
 			fileInfo.LastModifiedTSUnix = (long?)file.updatedAt;
-			var md5 = file.hash;
-			if (md5 != null) {
-				fileInfo.MD5 = (string?)md5.md5; ;
-				fileInfo.SHA256 = (string?)md5.sha256; ;
+			var hash = file.hash;
+			if (hash != null) {
+				fileInfo.MD5 = (string?)hash.md5;
+				fileInfo.SHA256 = (string?)hash.sha256;
 			}
 
 			fileInfo.RemotePermissions = PermissionsToFlags(file);

@@ -74,7 +74,7 @@ namespace Norvinix.Dto
             evt.Path = Path;
             // GetDirectoryName returns null for a root path, so the parent path falls back to an
             // empty string.
-            evt.ParentPath = System.IO.Path.GetDirectoryName(Path) ?? ""; ;
+            evt.ParentPath = System.IO.Path.GetDirectoryName(Path) ?? "";
 
             evt.ItemName = Name;
             evt.RelatedItem = this;
