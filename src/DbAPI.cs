@@ -260,11 +260,11 @@ namespace Norvinix
                 }
             }
 
-            dbFolderPath = Path.Combine(dbFolderPath, DB_FILE_NAME);
+            var dbFilePath = Path.Combine(dbFolderPath, DB_FILE_NAME);
 
             // A missing file is rejected here, and FailIfMissing below also guards the open
             // itself.
-            if (!bCreate && !File.Exists(dbFolderPath))
+            if (!bCreate && !File.Exists(dbFilePath))
             {
                 return false;
             }
@@ -282,7 +282,7 @@ namespace Norvinix
                 {
                     connString += ";Read Only=true";
                 }
-                m_connection = new SQLiteConnection(string.Format(connString, dbFolderPath));
+                m_connection = new SQLiteConnection(string.Format(connString, dbFilePath));
                 m_connection.Open();
 
                 using (SQLiteCommand fkOnCommand = new SQLiteCommand("PRAGMA foreign_keys = ON", m_connection))
@@ -669,7 +669,7 @@ namespace Norvinix
                 return 0;
             }
 
-            var newIdObj = 0L;
+            var newId = 0L;
 
             if (fsEvent.IsFolder)
             {
@@ -684,20 +684,20 @@ namespace Norvinix
                 // remote fields.
                 if (relatedItem.Account!.DBID == AccountInfo.LocalFS.DBID)
                 {
-                    newIdObj = AddNonAccountFolder(parentId.Value, fsEvent.ItemName);
+                    newId = AddNonAccountFolder(parentId.Value, fsEvent.ItemName);
                 }
                 else
                 {
-                    newIdObj = AddAccountFolder(parentId.Value, fsEvent.ItemName, relatedItem.RemoteName, relatedItem.RemoteId, relatedItem.Account.DBID, syncDisabled);
+                    newId = AddAccountFolder(parentId.Value, fsEvent.ItemName, relatedItem.RemoteName, relatedItem.RemoteId, relatedItem.Account.DBID, syncDisabled);
                 }
 
             }
             else
             {
-                newIdObj = AddFile(parentId.Value, fsEvent.ItemName, relatedItem.RemoteName, relatedItem.RemoteId,
+                newId = AddFile(parentId.Value, fsEvent.ItemName, relatedItem.RemoteName, relatedItem.RemoteId,
                     md5, sha256, lastModifiedTS, syncDisabled);
             }
-            return newIdObj;
+            return newId;
         }
 
         public bool UpdateFolderSyncFlag(string remoteId, bool syncDisabled)
@@ -836,12 +836,12 @@ namespace Norvinix
             return null;
         }
 
-        public long? GetFileIdByRemoteId(string accountId, string remoteId)
+        public long? GetFileIdByRemoteId(string accountUid, string remoteId)
         {
             using (var reader = ExecuteQuery("SELECT FILE.id FROM Files AS FILE " +
                 "LEFT JOIN Folders AS FOLDER on FILE.folderId = FOLDER.id " +
                 "LEFT JOIN Accounts AS A on FOLDER.accountId = A.id WHERE A.accountUid = ? AND FILE.remoteId = ?;",
-                new object[] { accountId, remoteId }))
+                new object[] { accountUid, remoteId }))
             {
                 if (reader.Read())
                 {
