@@ -102,8 +102,7 @@ namespace Norvinix
         {
             using (var command = new SQLiteCommand(statement, m_connection))
             {
-                var rowsAffected = command.ExecuteNonQuery();
-                return rowsAffected;
+                return command.ExecuteNonQuery();
             }
         }
 
@@ -132,8 +131,7 @@ namespace Norvinix
                     command.Parameters.AddWithValue(null, paramList[i]);
                 }
 
-                var rowsAffected = command.ExecuteNonQuery();
-                return rowsAffected;
+                return command.ExecuteNonQuery();
             }
         }
 
@@ -1501,7 +1499,7 @@ namespace Norvinix
                     fsEvent.DbID = (long)eventReader["id"];
 
                     var isFolder = (long)eventReader["isFolder"];
-                    fsEvent.IsFolder = isFolder != 0 ? true : false;
+                    fsEvent.IsFolder = isFolder != 0;
                     // Stored events are restored with NestedItemsProcessed set to true, so their
                     // nested items are not walked again.
                     fsEvent.NestedItemsProcessed = true;

@@ -93,8 +93,7 @@ namespace Norvinix.API {
             } else {
                 // A non-null deletedAt is the only sign of success; the caller must treat null as
                 // not deleted.
-                string ret = (string) result.deletedAt; // Will be null if not deleted
-                return ret;
+                return (string) result.deletedAt; // Will be null if not deleted
             }
         }
 

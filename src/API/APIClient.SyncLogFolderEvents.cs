@@ -98,8 +98,7 @@ namespace Norvinix.API
                                 result.SyncLogEventQueue.AddLast(folderToDelete.ToDeletedEvent());
 
                                 // Remove the local folder and its children 
-                                List<FileSystemItem> deletedItems = RemoveFolder(accountFiles, folderToDelete);
-                                deletedItems.Clear();
+                                RemoveFolder(accountFiles, folderToDelete).Clear();
                             }
                             else
                             {

@@ -87,7 +87,7 @@ namespace Norvinix.API
 
 			// Filter all actions in norvinix Database directory
 			// Take the relative part of event
-			return name.StartsWith(DB_FOLDER_PATH_FILTER) ? true : false;
+			return name.StartsWith(DB_FOLDER_PATH_FILTER);
 		}
 
 		public void AddSyncDisabledFilter(string sPath)
