@@ -17,7 +17,7 @@ partial class APIClient {
     	if (accountContents == null) {
     		return;
     	}
-    	HashSet<string> uids = new HashSet<string>();
+    	HashSet<string> uniqueNames = new HashSet<string>();
     	foreach (var folderOrSection in accountContents) {
     		// Checked before each entry, so the throw leaves any folders already added in
     		// FullSyncResult.
@@ -32,7 +32,7 @@ partial class APIClient {
     			continue;
     		}
             if (CheckPermission_CanDownload(folderOrSection, "section", contentUid)) {
-                FileSystemItem folderFSO = ToFolder(folderOrSection, accountRootFolder, uids);
+                FileSystemItem folderFSO = ToFolder(folderOrSection, accountRootFolder, uniqueNames);
                 // The folder is appended before GetFolderContents receives the same list, so
                 // anything it appends comes after its folder.
                 auditLogResult.FullSyncResult.AddLast(folderFSO);

@@ -26,8 +26,8 @@ namespace Norvinix.API
 
             // These sets are scoped to one folder's listing, over all its pages, and passed to
             // ToFolder/ToFile; they are not shared with recursive calls.
-            HashSet<string> parentsToSkip_folders = new HashSet<string>();
-            HashSet<string> parentsToSkip_files = new HashSet<string>();
+            HashSet<string> folderNames = new HashSet<string>();
+            HashSet<string> fileNames = new HashSet<string>();
 
             // Pages of 500 are requested until one comes back short, so a folder with more than
             // 500 children is listed whole.
@@ -62,7 +62,7 @@ namespace Norvinix.API
                         if (CheckPermission_CanDownload(folder, "folder", (string)folder.uid ?? "no uid"))
                         {
                             FileSystemItem folderContent =
-                                ToFolder(folder, parent, parentsToSkip_folders);
+                                ToFolder(folder, parent, folderNames);
                             folderContents.AddLast(folderContent);
 
                             // Recurses only into folders that passed the permission check, so a denied
@@ -80,7 +80,7 @@ namespace Norvinix.API
                             if (CheckPermission_CanDownload(file, "file", (string)file.uid ?? "no uid"))
                             {
                                 FileSystemItem fileContent =
-                                    ToFile(file, parent, parentsToSkip_files);
+                                    ToFile(file, parent, fileNames);
                                 folderContents.AddLast(fileContent);
                             }
                         }

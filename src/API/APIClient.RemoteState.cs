@@ -106,7 +106,7 @@ namespace Norvinix.API
                         if (accountContent != null)
                         {
                             var files = accountContent.files;
-                            HashSet<string> deletedFoldersStore = new HashSet<string>();
+                            HashSet<string> uniqueNames = new HashSet<string>();
                             foreach (var file in files)
                             {
                                 if (ProcessUtils.IsApplicationShutdownRequested())
@@ -116,13 +116,13 @@ namespace Norvinix.API
                                 // of a null id.
                                 if (CheckPermission_CanDownload(accountUid, "shared file", (string)file.uid ?? "no uid"))
                                 {
-                                    FileSystemItem addedItem = ToFile(file, accountFolder, deletedFoldersStore);
+                                    FileSystemItem addedItem = ToFile(file, accountFolder, uniqueNames);
                                     AccountSyncLog.FullSyncResult.AddLast(addedItem);
                                 }
                             }
                             // Clearing the set means the folder pass starts without anything the
                             // file pass recorded.
-                            deletedFoldersStore.Clear();
+                            uniqueNames.Clear();
                             var folders = accountContent.folders;
                             foreach (var folder in folders)
                             {
@@ -131,7 +131,7 @@ namespace Norvinix.API
 
                                 if (CheckPermission_CanDownload(accountUid, "shared folder", (string)folder.uid ?? "no uid"))
                                 {
-                                    FileSystemItem addedItem = ToFolder(folder, accountFolder, deletedFoldersStore);
+                                    FileSystemItem addedItem = ToFolder(folder, accountFolder, uniqueNames);
                                     AccountSyncLog.FullSyncResult.AddLast(addedItem);
 
                                     // Each permitted shared folder is expanded into the same

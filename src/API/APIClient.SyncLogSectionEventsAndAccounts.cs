@@ -43,17 +43,17 @@ namespace Norvinix.API
 						result.FullSyncRequired = true;
 						return;
 					}
-					FileSystemItem sectionFolder = accountFiles[accountFolderIndex];
+					FileSystemItem accountFolder = accountFiles[accountFolderIndex];
 					// A duplicate create or restore for a section already under this account is
 					// only logged, so replaying the same event does not add a second node.
-					if (accountFiles.Any(f => !f.IsFile && f.Parent == sectionFolder && f.RemoteId == newFolderUID))
+					if (accountFiles.Any(f => !f.IsFile && f.Parent == accountFolder && f.RemoteId == newFolderUID))
 					{
 						logger.Warn($"'{eventType}' event received for existing {newFolderName}({newFolderUID}) in account '{accountUID}'");
 						return;
 					}
 					// Existing sibling folders are passed in, presumably so the new folder can be
 					// checked against names already used under the account.
-					var newSectionNode = ToFolder(newFolderUID, newFolderName, eventData.time, sectionFolder, accountFiles.Where(f => f.Parent == sectionFolder && !f.IsFile));
+					var newSectionNode = ToFolder(newFolderUID, newFolderName, eventData.time, accountFolder, accountFiles.Where(f => f.Parent == accountFolder && !f.IsFile));
 					accountFiles.Insert(accountFolderIndex + 1, newSectionNode);
 					result.SyncLogEventQueue.AddLast(newSectionNode.ToCreatedEvent());
 
